@@ -1,0 +1,9 @@
+namespace BRASATEC.Analysis.CBC
+{
+    public enum LogitReportDetail
+    {
+        Minimal,
+        Standard,
+        Full
+    }
+}

@@ -1,0 +1,10 @@
+namespace BRASATEC.Analysis.CBC
+{
+    public enum LogitResult
+    {
+        Success,
+        DidNotConverge,
+        IllConditioned,
+        Canceled
+    }
+}
