@@ -19,7 +19,7 @@ namespace BRASATEC.Analysis.CBC
 			List<RespondentFilter> lstFilters = new List<RespondentFilter>();
 			ChoiceTaskNoneOption tmpNone = ChoiceTaskNoneOption.None; bool tmpQCutTasks = true;
 			VariableCodingMethod tmpVarCoding = VariableCodingMethod.Natural;
-			filData.ReadProjectData(ref model, ref lstFilters, out tmpNone, out tmpQCutTasks, out tmpVarCoding);
+			filData.ReadProjectData(ref model, ref lstFilters, ref tmpNone, ref tmpQCutTasks, ref tmpVarCoding);
 			NoneOption = tmpNone;
 			VariableLabels = CBCEstimationHelpers.GetExpandedVariableLabels(model, tmpQCutTasks && tmpNone != ChoiceTaskNoneOption.None, false);
 			NumVariables = model.GetCodedParameterCount(tmpVarCoding, false, tmpQCutTasks && tmpNone != ChoiceTaskNoneOption.None);
@@ -83,7 +83,7 @@ namespace BRASATEC.Analysis.CBC
 				double[] adDemoRow = null;
 				List<double[,]> lstX = new List<double[,]>();
 				List<double[]> lstY = new List<double[]>();
-				filData.GetRespondent(idx, out dWeight, out adDemoRow, out lstX, out lstY);
+				filData.GetRespondent(idx, ref dWeight, ref adDemoRow, ref lstX, ref lstY);
 				BuildRespondent resp = new BuildRespondent();
 				resp.ID = filData.GetRespondentID(idx);
 				resp.Weight = dWeight;

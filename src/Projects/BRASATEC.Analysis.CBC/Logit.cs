@@ -3,7 +3,6 @@ namespace BRASATEC.Analysis.CBC {
     using System.Collections.Generic;
     using System.Linq;
 
-    using BRASATEC.CBC;
     using BRASATEC.Data;
     using BRASATEC.Data.CBC;
     using BRASATEC.Data.Conjoint;
@@ -205,7 +204,7 @@ namespace BRASATEC.Analysis.CBC {
                 reportgrid.Write(strText, ReportGridAlignment.Left, ReportGridFontStyle.Normal, ReportGridCellStyles.SpanColumns);
                 reportgrid.LineFeed(1);
 
-                if (Provider.ReportDetail != LogitReportDetail.None) {
+                if (Provider.ReportDetail != LogitReportDetail.Minimal) {
                     reportgrid.LineFeed(1);
                     reportgrid.Write("Log-likelihood for this model");
                     reportgrid.Write(dBestLogLikelihood, ReportGridAlignment.Right);

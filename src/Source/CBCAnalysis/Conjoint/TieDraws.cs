@@ -75,7 +75,7 @@ namespace BRASATEC.Analysis.CBC
                     "Respondent",
                     "Fit Statistic (RLH)"
                 };
-                columns.AddRange(CBCEstimationHelpers.GetExpandedVariableLabels(model, bNoneParameter));
+                columns.AddRange(CBCEstimationHelpers.GetExpandedVariableLabels(model, bNoneParameter, false));
                 csvWriter.AddLine(columns.ToArray());
 
                 if (draws is IUtilityFileDataProvider)

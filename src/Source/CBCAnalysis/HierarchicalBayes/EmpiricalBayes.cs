@@ -2,7 +2,6 @@ using System.Collections.Generic;
 
 using BRASATEC.Data;
 using BRASATEC.Data.CBC;
-using BRASATEC.Data.BestWorst;
 
 namespace BRASATEC.Analysis.CBC
 {

@@ -1,6 +1,5 @@
 using BRASATEC.Data;
 using BRASATEC.Data.CBC;
-using BRASATEC.Data.BestWorst;
 using BRASATEC.Data.Conjoint;
 using BRASATEC.Data.IO;
 using BRASATEC.Data.Legacy;

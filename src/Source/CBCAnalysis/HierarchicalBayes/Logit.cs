@@ -6,7 +6,6 @@ using BRASATEC.Data.Conjoint;
 using BRASATEC.Data.IO;
 using BRASATEC.Data.Legacy;
 using BRASATEC.Data.CBC;
-using BRASATEC.Data.BestWorst;
 
 namespace BRASATEC.Analysis.CBC
 {

@@ -1,0 +1,8 @@
+namespace BRASATEC.Analysis.HB
+{
+    public enum GraphData
+    {
+        Actual,
+        Estimated
+    }
+}

@@ -1,0 +1,8 @@
+namespace BRASATEC.Application
+{
+    public enum MemoryManagementScheme
+    {
+        Fulltime,
+        Partial
+    }
+}
