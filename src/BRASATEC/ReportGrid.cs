@@ -93,7 +93,10 @@ namespace BRASATEC
 
         public void AddTab(string strTab)
         {
-            FinishedWriting();
+            if (Tabs.Count > 0)
+            {
+                FinishedWriting();
+            }
             Tabs.Add(new Tab() { Name = strTab });
         }
 
