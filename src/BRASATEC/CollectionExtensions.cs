@@ -91,6 +91,22 @@ namespace BRASATEC
         }
 
         /// <summary>
+        /// Returns the indices of all elements that match the predicate.
+        /// </summary>
+        public static IEnumerable<int> IndicesOf<T>(this IEnumerable<T> items, Func<T, bool> predicate)
+        {
+            int i = 0;
+            foreach (T item in items)
+            {
+                if (predicate(item))
+                {
+                    yield return i;
+                }
+                i++;
+            }
+        }
+
+        /// <summary>
         /// Returns the columns of aadLeft followed by the columns of aadRight, row by row.
         /// </summary>
         public static double[,] ConcatColumns(this double[,] aadLeft, double[,] aadRight)
@@ -130,6 +146,14 @@ namespace BRASATEC
         public static bool IsValid(this double dValue)
         {
             return !double.IsNaN(dValue) && !double.IsInfinity(dValue);
+        }
+
+        /// <summary>
+        /// Formats the time span as hours:minutes:seconds, the hours not limited to a day.
+        /// </summary>
+        public static string ToHourlyTimeString(this TimeSpan ts)
+        {
+            return string.Format("{0}:{1:00}:{2:00}", (int)ts.TotalHours, ts.Minutes, ts.Seconds);
         }
     }
 }

@@ -1056,9 +1056,9 @@ namespace BRASATEC.Analysis.CBC
                 reportgrid.LineFeed(1);
 
                 RespondentCount = provider.RespondentCount;
-                iUtilCount = adFinalUtilities.Length;
+                iUtilCount = provider.AttributeModel.GetCodedParameterCount(VariableCodingMethod.Unary, true, provider.NoneOption != ChoiceTaskNoneOption.None);
 
-                filUtilities = CumulativeDraws.Create(provider.RespondentCount, 1, adFinalUtilities.Length);
+                filUtilities = CumulativeDraws.Create(provider.RespondentCount, 1, iUtilCount);
 
                 DateTime dtStart = DateTime.Now;
 
