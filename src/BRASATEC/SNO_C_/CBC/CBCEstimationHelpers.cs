@@ -140,7 +140,7 @@ namespace BRASATEC.Analysis.CBC
             return aduNew;
         }
 
-        public static double[] Compress(double[] adExpandedUtilities, IAttributeModel model, bool bNonePresent)
+        public static double[] Compress(this double[] adExpandedUtilities, IAttributeModel model, bool bNonePresent)
         {
             List<double> listUtilities = new List<double>();
 

@@ -93,7 +93,7 @@ namespace BRASATEC.Analysis.CBC
 				double[] adCoded = null, adBetas = null;
 				Dictionary<string, double> stats = null;
 				string strMessage = string.Empty;
-				if (Logit.Estimate(ldpexpanded, LogitProgressAdapter.Create(progress), mainreport, out adCoded, out adBetas, out stats, out strMessage) == LogitResult.Success)
+				if (Logit.Estimate(ldpexpanded, LogitProgressAdapter.Create(progress), mainreport, ref adCoded, ref adBetas, ref stats, ref strMessage) == LogitResult.Success)
 				{
 					// save this main effects line/run and store the baseline values (used for comparison; p-values)
 					string strLabel = "Main Effects";
@@ -160,7 +160,7 @@ namespace BRASATEC.Analysis.CBC
 				{
 					for (int iResp = 0; iResp < lstResps.Count; iResp++)
 					{
-						BuildRespondent br = lstResps[iResp].ToBuildResp(AttributeModel, null, ResponseType, NoneOption);
+						BuildRespondent br = lstResps[iResp].ToBuildResp(AttributeModel, null, ResponseType, NoneOption, VariableCodingMethod.Natural);
 						if (br.Tasks == null || br.Tasks.Length == 0) continue;
 						writer.Add(br);
 					}
@@ -176,7 +176,7 @@ namespace BRASATEC.Analysis.CBC
 				double[] adCoded = null, adBetas = null;
 				Dictionary<string, double> stats = null;
 				string strMessage = string.Empty;
-				if (Logit.Estimate(ldp, LogitProgressAdapter.Create(progress), gridData, out adCoded, out adBetas, out stats, out strMessage) == LogitResult.Success)
+				if (Logit.Estimate(ldp, LogitProgressAdapter.Create(progress), gridData, ref adCoded, ref adBetas, ref stats, ref strMessage) == LogitResult.Success)
 				{
 					string strLabel = "Main Effects";
 					if (bMainEffectsOnly)
@@ -330,7 +330,7 @@ namespace BRASATEC.Analysis.CBC
 				double[] adCoded = null, adBetas = null;
 				Dictionary<string, double> stats = null;
 				string strMessage = string.Empty;
-				if (Logit.Estimate(ldp, LogitProgressAdapter.Create(progress), gridData, out adCoded, out adBetas, out stats, out strMessage) == LogitResult.Success)
+				if (Logit.Estimate(ldp, LogitProgressAdapter.Create(progress), gridData, ref adCoded, ref adBetas, ref stats, ref strMessage) == LogitResult.Success)
 				{
 					string strLabel = "Main Effects";
 					strLabel = String.Format("+ {0} x {1}", AttributeModel.GetAttributeLabel(iAtt1), AttributeModel.GetAttributeLabel(iAtt2));
