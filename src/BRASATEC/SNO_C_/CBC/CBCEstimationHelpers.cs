@@ -131,6 +131,10 @@ namespace BRASATEC.Analysis.CBC
                     aduNew[iNew + iLen1 - 1] = adIndependentSums2[0];
                     iNew += iLen1;
                 }
+                else
+                {
+                    iNew++;
+                }
             }
 
             if(bNonePresent)

@@ -680,7 +680,7 @@ namespace BRASATEC.Analysis.CBC
                 int iTerms = 1;
                 if (aaiEffects[i][i] == 1) iTerms = aiNumLevels[i];
 
-                for (int j = 0; j < iNumAttributes; j++)
+                for (int j = i + 1; j < iNumAttributes; j++)
                 {
                     if (i != j && aaiEffects[i][j] != 0)
                     {
@@ -731,7 +731,7 @@ namespace BRASATEC.Analysis.CBC
                 int iTerms = 1;
                 if (aaiEffects[i][i] == 1) iTerms = aiNumLevels[i];
 
-                for (int j = 0; j < iNumAttributes; j++)
+                for (int j = i + 1; j < iNumAttributes; j++)
                 {
                     if (i != j && aaiEffects[i][j] != 0)
                     {
