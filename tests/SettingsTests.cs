@@ -88,9 +88,11 @@ namespace BRASATEC.Analysis.CBC.Tests
                 using (var va = mmf.CreateViewAccessor())
                 {
                     Assert.Equal(resp.GetSerializedSize(true), copy.Deserialize(va, true));
-                    // the view form writes the same bytes
+                    // the view form writes the same layout
                     clone.Serialize(va, true);
-                    Assert.Equal(9, new BuildRespondent().Deserialize(va, true) > 0 ? ReadBack(va).Tasks[0].X[0, 0] : 0);
+                    BuildRespondent cloneCopy = new BuildRespondent();
+                    cloneCopy.Deserialize(va, true);
+                    Assert.Equal(9, cloneCopy.Tasks[0].X[0, 0]);
                 }
                 Assert.Equal("R1", copy.ID);
                 Assert.Equal(2.5, copy.Weight);
@@ -102,13 +104,6 @@ namespace BRASATEC.Analysis.CBC.Tests
             {
                 File.Delete(strFile);
             }
-        }
-
-        private static BuildRespondent ReadBack(MemoryMappedViewAccessor va)
-        {
-            BuildRespondent resp = new BuildRespondent();
-            resp.Deserialize(va, true);
-            return resp;
         }
     }
 }
