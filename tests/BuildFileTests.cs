@@ -293,28 +293,33 @@ namespace BRASATEC.Analysis.CBC.Tests
         }
 
         [Fact]
-        public void DeficiencyTestFindsAVariableThatIsAlwaysZero()
+        public void DeficiencyTestFindsVariablesThatCannotBeEstimated()
         {
-            AttributeModel model = TestData.PartWorthModel(3, 2);
-            List<BuildRespondent> lstResps = BuildFileWriter.Code(model, TestData.Simulate(5, 10, 8, 3, aadPartWorths));
-            string strFull = BuildFileWriter.Write(BuildFileWriter.V5064, model, lstResps);
-            foreach (BuildRespondent.Task task in lstResps.SelectMany(r => r.Tasks))
+            // 8 variables: near-singular products of this size leave rounding noise far above 1e-10
+            AttributeModel model = TestData.PartWorthModel(3, 3, 3, 3);
+            double[][] aadFour = { aadPartWorths[0], new[] { 0.5, 0, -0.5 }, new[] { -0.3, 0, 0.3 }, new[] { 0.2, 0.1, -0.3 } };
+            List<BuildRespondent> lstSound = BuildFileWriter.Code(model, TestData.Simulate(5, 60, 8, 3, aadFour));
+            // level 3 of attribute 1 is never shown
+            aadFour[0] = new[] { 1.0, 0 };
+            List<BuildRespondent> lstNeverShown = BuildFileWriter.Code(model, TestData.Simulate(5, 60, 8, 3, aadFour));
+            // the third variable always 0, or always equal to the first
+            List<BuildRespondent> lstZero = lstSound.Select(r => r.Clone()).ToList(), lstConfounded = lstSound.Select(r => r.Clone()).ToList();
+            foreach (var pair in lstZero.SelectMany(r => r.Tasks).Zip(lstConfounded.SelectMany(r => r.Tasks), (z, c) => new { z, c }))
             {
-                for (int i = 0; i < task.X.GetLength(0); i++)
+                for (int i = 0; i < pair.z.X.GetLength(0); i++)
                 {
-                    task.X[i, 2] = 0;
+                    pair.z.X[i, 2] = 0;
+                    pair.c.X[i, 2] = pair.c.X[i, 0];
                 }
             }
-            string strDeficient = BuildFileWriter.Write(BuildFileWriter.V5064, model, lstResps);
+            string[] astrFiles = new[] { lstSound, lstNeverShown, lstZero, lstConfounded }.Select(l => BuildFileWriter.Write(BuildFileWriter.V5064, model, l)).ToArray();
             try
             {
-                Assert.False(DeficiencyTest.Run(strFull, 3));
-                Assert.True(DeficiencyTest.Run(strDeficient, 3));
+                Assert.Equal(new[] { false, true, true, true }, astrFiles.Select(f => DeficiencyTest.Run(f, 8)));
             }
             finally
             {
-                File.Delete(strFull);
-                File.Delete(strDeficient);
+                Array.ForEach(astrFiles, File.Delete);
             }
         }
     }

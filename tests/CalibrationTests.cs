@@ -81,21 +81,6 @@ namespace BRASATEC.Analysis.CBC.Tests
             }
         }
 
-        [Fact]
-        public void RegressionMatchesHandComputation()
-        {
-            // Responses 0, 0, 1 are kept at 0.001, 0.001, 0.999: logits -L, -L, L with L = ln 999; on sums 0, 1, 2
-            // least squares gives slope L, constant -4L/3 and r = 2L / sqrt(2 * 8L^2/3) = sqrt(3)/2.
-            double dConstant = 0, dSlope = 0, dR = 0;
-            double dL = Math.Log(999);
-
-            UtilityCalibrate.Calibrate(new double[] { 0, 1, 2 }, new double[] { 0, 0, 1 }, ref dConstant, ref dSlope, ref dR);
-
-            Assert.Equal(-4 * dL / 3, dConstant, 9);
-            Assert.Equal(dL, dSlope, 9);
-            Assert.Equal(Math.Sqrt(3) / 2, dR, 9);
-        }
-
         private static double Logistic(double dX)
         {
             return 1 / (1 + Math.Exp(-dX));

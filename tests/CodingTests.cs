@@ -96,6 +96,14 @@ namespace BRASATEC.Analysis.CBC.Tests
         }
 
         [Fact]
+        public void RejectsALevelOutsideTheAttribute()
+        {
+            var task = new ChoiceTask(new[] { new double[] { 1, 1 }, new double[] { 4, 2 } }, new double[] { 1, 0 });
+            var exc = Assert.Throws<System.Exception>(() => Code(task, ChoiceTaskResponseType.SingleChoice, ChoiceTaskNoneOption.NoneNotSet));
+            Assert.Contains("There may be an invalid level or value in the data.", exc.Message);
+        }
+
+        [Fact]
         public void ExportsDesignHonouringFilters()
         {
             string strFile = TestData.TempFile(".csv");
@@ -118,6 +126,28 @@ namespace BRASATEC.Analysis.CBC.Tests
                 Assert.Equal("\"Respondent\",\"Task\",\"Concept\",\"A1L1\",\"A1L2\",\"A2L1\",\"NONE\",\"Y\"", astrLines[0]);
                 Assert.Equal("7,1,3,-1,-1,1,0,0", astrLines[3]);
                 Assert.Equal("7,1,4,0,0,0,1,0", astrLines[4]);
+            }
+            finally
+            {
+                File.Delete(strFile);
+            }
+        }
+
+        [Fact]
+        public void ExportsFullDummyDesignWithOneColumnPerLevel()
+        {
+            string strFile = TestData.TempFile(".csv");
+            try
+            {
+                using (DesignExport export = DesignExport.Create(strFile, Model, null, ChoiceTaskNoneOption.NoneIsConcept, BuildRespondentOptions.Reserved,
+                    VariableCodingMethod.DummyFull, ChoiceTaskResponseType.SingleChoice, 1.0, null, CultureInfo.InvariantCulture))
+                {
+                    string strResults = string.Empty;
+                    Assert.True(export.AddRespondent(Respondent(Task(new double[] { 0, 1, 0, 0 })), ref strResults));
+                }
+                string[] astrLines = File.ReadAllLines(strFile);
+                Assert.Equal("\"Respondent\",\"Task\",\"Concept\",\"A1L1\",\"A1L2\",\"A1L3\",\"A2L1\",\"A2L2\",\"NONE\",\"Y\"", astrLines[0]);
+                Assert.Equal("7,1,3,0,0,1,1,0,0,0", astrLines[3]);
             }
             finally
             {
@@ -152,6 +182,11 @@ namespace BRASATEC.Analysis.CBC.Tests
             Assert.Equal(new double[] { 0, 1, 1, 0 }, bw.ConceptChosenBest);
             Assert.Equal(new double[] { 0, 1, 0, 1 }, bw.ConceptChosenWorst);
             Assert.Contains("        1      1.0   50.00%      1.0   50.00%", bw.Report);
+
+            // the none concept dropped before tallying: a task where the none was chosen counts for no concept
+            var noNone = BucketCounter.Create(ChoiceTaskResponseType.SingleChoice, ChoiceTaskNoneOption.ConceptMemberWithNone, null, BuildRespondentOptions.RemoveNoneOption);
+            noNone.Tally(Respondent(Task(new double[] { 0, 0, 1, 0 }), Task(new double[] { 0, 0, 0, 1 })));
+            Assert.Equal(new double[] { 0, 0, 0, 1 }, noNone.ConceptChosen);
 
             // only the worst picks kept: reported under "Worst"
             var worst = BucketCounter.Create(ChoiceTaskResponseType.BestWorst, ChoiceTaskNoneOption.NotPresent, null, BuildRespondentOptions.RemoveBestResponses);

@@ -34,21 +34,21 @@ namespace BRASATEC.Analysis.CBC.Tests
         [Fact]
         public void ConstrainsLevelLinearZeroAndTwoLinearsInEachCoding()
         {
-            // attribute 1: part-worth, 3 levels; attributes 2-4 linear
+            // attribute 1: part-worth, 3 levels; attributes 2-4 linear; then the none, which no constraint touches
             AttributeModel model = Model(3, 3);
             Constraint[] setA = { new LevelConstraint(1, 1, 2), new LinearZeroConstraint(2, ConstraintComparator.LessThanEqual), new TwoLinearsConstraint(3, ConstraintComparator.GreaterThanEqual, 4) };
             Constraint[] setB = { new LevelConstraint(1, 3, 1), new LinearZeroConstraint(2, ConstraintComparator.GreaterThan), new TwoLinearsConstraint(3, ConstraintComparator.LessThanEqual, 4) };
             var cases = new[]
             {
                 // effects: level 3 is derived (-3); tying 3 >= 1 can only move level 1 (-1.0001), leaving level 3 at -0.9999
-                (VariableCodingMethod.Effects, setA, new[] { 1.0, 2, -0.3, 0.1, 0.5 }, new[] { 1.5001, 1.4999, 0, 0.3001, 0.2999 }),
-                (VariableCodingMethod.Effects, setB, new[] { 1.0, 2, 0.3, 0.5, 0.1 }, new[] { -1.0001, 2, 0, 0.2999, 0.3001 }),
+                (VariableCodingMethod.Effects, setA, new[] { 1.0, 2, -0.3, 0.1, 0.5, 0.7 }, new[] { 1.5001, 1.4999, 0, 0.3001, 0.2999, 0.7 }),
+                (VariableCodingMethod.Effects, setB, new[] { 1.0, 2, 0.3, 0.5, 0.1, 0.7 }, new[] { -1.0001, 2, 0, 0.2999, 0.3001, 0.7 }),
                 // dummy: level 3 is 0, tied to 0.5001 with level 1 at 0.4999, then written back relative to level 3
-                (VariableCodingMethod.Dummy, setA, new[] { 1.0, 2, -0.3, 0.1, 0.5 }, new[] { 1.5001, 1.4999, 0, 0.3001, 0.2999 }),
-                (VariableCodingMethod.Dummy, setB, new[] { 1.0, 2, 0.3, 0.5, 0.1 }, new[] { -0.0002, 1.4999, 0, 0.2999, 0.3001 }),
-                // full dummy: one utility per level; the result comes back relative to the last level, the last place 0
-                (VariableCodingMethod.DummyFull, setA, new[] { 1.0, 2, 0.5, -0.3, 0.1, 0.5 }, new[] { 1.0001, 0.9999, 0, 0.3001, 0.2999, 0 }),
-                (VariableCodingMethod.DummyFull, setB, new[] { 1.0, 2, 0.5, 0.3, 0.5, 0.1 }, new[] { -0.0002, 1.2499, 0, 0.2999, 0.3001, 0 })
+                (VariableCodingMethod.Dummy, setA, new[] { 1.0, 2, -0.3, 0.1, 0.5, 0.7 }, new[] { 1.5001, 1.4999, 0, 0.3001, 0.2999, 0.7 }),
+                (VariableCodingMethod.Dummy, setB, new[] { 1.0, 2, 0.3, 0.5, 0.1, 0.7 }, new[] { -0.0002, 1.4999, 0, 0.2999, 0.3001, 0.7 }),
+                // full dummy: one utility per level, written back in that layout
+                (VariableCodingMethod.DummyFull, setA, new[] { 1.0, 2, 0.5, -0.3, 0.1, 0.5, 0.7 }, new[] { 1.5001, 1.4999, 0.5, 0, 0.3001, 0.2999, 0.7 }),
+                (VariableCodingMethod.DummyFull, setB, new[] { 1.0, 2, 0.5, 0.3, 0.5, 0.1, 0.7 }, new[] { 0.7499, 2, 0.7501, 0, 0.2999, 0.3001, 0.7 })
             };
             foreach (var c in cases)
             {

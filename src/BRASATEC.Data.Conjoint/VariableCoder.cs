@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using System.Collections.Generic;
 
@@ -11,6 +12,10 @@ namespace BRASATEC.Data.Conjoint
         /// </summary>
         public static IEnumerable<int> Code(VariableCodingMethod coding, int iLevelCount, int iLevel)
         {
+            if (iLevel < 0 || iLevel >= iLevelCount)
+            {
+                throw new ArgumentOutOfRangeException(nameof(iLevel));
+            }
             int iColumns = coding == VariableCodingMethod.DummyFull ? iLevelCount : iLevelCount - 1;
             if (coding == VariableCodingMethod.Effects && iLevel == iLevelCount - 1)
             {

@@ -1,21 +1,24 @@
 using System;
+using System.Linq;
 
 namespace BRASATEC.Data
 {
     public static class MatrixMath
     {
         /// <summary>
-        /// Determinant of a square matrix, by LU decomposition with partial pivoting.
+        /// Determinant of a square matrix, by LU decomposition with partial pivoting. A pivot that is negligible
+        /// against the largest entry of the matrix is rounding noise: the matrix is singular and the result 0.
         /// </summary>
         public static double Determinant(double[][] aadMatrix)
         {
             int n = aadMatrix.Length;
             double[][] aadLU = Clone(aadMatrix);
             double dDet = 1.0;
+            double dNegligible = aadMatrix.SelectMany(adRow => adRow).Select(Math.Abs).DefaultIfEmpty().Max() * 1e-10;
             for (int col = 0; col < n; col++)
             {
                 int iPivot = FindPivot(aadLU, col);
-                if (aadLU[iPivot][col] == 0.0)
+                if (Math.Abs(aadLU[iPivot][col]) <= dNegligible)
                 {
                     return 0.0;
                 }

@@ -86,7 +86,7 @@ namespace BRASATEC.Analysis.CBC
 				filData.GetRespondent(idx, ref dWeight, ref adDemoRow, ref lstX, ref lstY);
 				BuildRespondent resp = new BuildRespondent();
 				resp.ID = filData.GetRespondentID(idx);
-				resp.Weight = dWeight;
+				resp.Weight = settings.UseRespondentWeights ? dWeight : 1;
 				resp.Demographics = adDemoRow;
 
 				resp.Tasks = new BuildRespondent.Task[lstX.Count];

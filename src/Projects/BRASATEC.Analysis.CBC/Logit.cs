@@ -495,8 +495,6 @@ namespace BRASATEC.Analysis.CBC {
                 AttributeCodingMethod eCodingMethod = Provider.AttributeModel.GetAttributeCodingMethod(attr);
 
                 switch (eCodingMethod) {
-                    case AttributeCodingMethod.Vector:
-                        continue;
                     case AttributeCodingMethod.IdealPoint:
                         continue;
                     case AttributeCodingMethod.Bridge:
@@ -516,7 +514,8 @@ namespace BRASATEC.Analysis.CBC {
                         continue;
                     }
                     case AttributeCodingMethod.Stacked:
-                    case AttributeCodingMethod.ConditionallyPiecewise: {
+                    case AttributeCodingMethod.ConditionallyPiecewise:
+                    case AttributeCodingMethod.Vector: {
                         adStdErrors[iUtilityIndex++] = Math.Sqrt(aadCovariances[iCovarianceIndex][iCovarianceIndex]);
                         iCovarianceIndex++;
                         continue;
@@ -528,13 +527,13 @@ namespace BRASATEC.Analysis.CBC {
 
             for (int attr1 = 0; attr1 < Provider.AttributeModel.AttributeCount - 1; attr1++) {
                 int iLevelCount1 = Provider.AttributeModel.GetAttributeLevelCount(attr1);
-                if (Provider.AttributeModel.GetAttributeCodingMethod(attr1) == AttributeCodingMethod.Stacked || Provider.AttributeModel.GetAttributeCodingMethod(attr1) == AttributeCodingMethod.ConditionallyPiecewise) {
+                if (Provider.AttributeModel.GetAttributeCodingMethod(attr1) == AttributeCodingMethod.Stacked || Provider.AttributeModel.GetAttributeCodingMethod(attr1) == AttributeCodingMethod.ConditionallyPiecewise || Provider.AttributeModel.GetAttributeCodingMethod(attr1) == AttributeCodingMethod.Vector) {
                     iLevelCount1 = 1;
                 }
                 for (int attr2 = attr1 + 1; attr2 < Provider.AttributeModel.AttributeCount; attr2++) {
                     if (Provider.AttributeModel.DoesInteractionExist(attr1, attr2)) {
                         int iLevelCount2 = Provider.AttributeModel.GetAttributeLevelCount(attr2);
-                        if (Provider.AttributeModel.GetAttributeCodingMethod(attr2) == AttributeCodingMethod.Stacked || Provider.AttributeModel.GetAttributeCodingMethod(attr2) == AttributeCodingMethod.ConditionallyPiecewise) {
+                        if (Provider.AttributeModel.GetAttributeCodingMethod(attr2) == AttributeCodingMethod.Stacked || Provider.AttributeModel.GetAttributeCodingMethod(attr2) == AttributeCodingMethod.ConditionallyPiecewise || Provider.AttributeModel.GetAttributeCodingMethod(attr2) == AttributeCodingMethod.Vector) {
                             iLevelCount2 = 1;
                         }
 

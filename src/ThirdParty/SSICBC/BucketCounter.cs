@@ -63,7 +63,7 @@ namespace BRASATEC.Analysis.CBC
                 {
                     // this might create a new choicetask
                     ChoiceTask task = resp.Tasks[i];
-                    if (NoneOption != ChoiceTaskNoneOption.NotPresent && (BuildOptions & BuildRespondentOptions.RemoveNoneOption) == BuildRespondentOptions.RemoveNoneOption) task = task.CopyWithoutNone();
+                    if ((BuildOptions & BuildRespondentOptions.RemoveNoneOption) == BuildRespondentOptions.RemoveNoneOption) task = task.CopyWithoutNone();
                     if (ResponseType == ChoiceTaskResponseType.BestWorst && (BuildOptions & BuildRespondentOptions.RemoveWorstResponses) == BuildRespondentOptions.RemoveWorstResponses) task = task.CopyWithoutWorst();
                     if (ResponseType == ChoiceTaskResponseType.BestWorst && (BuildOptions & BuildRespondentOptions.RemoveBestResponses) == BuildRespondentOptions.RemoveBestResponses) task = task.CopyWithoutBest();
                     switch (NoneOption)

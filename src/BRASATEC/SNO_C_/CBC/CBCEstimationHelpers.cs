@@ -16,8 +16,6 @@ namespace BRASATEC.Analysis.CBC
             {
                 switch (model.GetAttributeCodingMethod(i))
                 {
-                    case AttributeCodingMethod.FixedLinear:
-                        continue;
                     case AttributeCodingMethod.FixedQuadratic:
                         continue;
                     case AttributeCodingMethod.Constant:
@@ -36,6 +34,7 @@ namespace BRASATEC.Analysis.CBC
                         }
                     case AttributeCodingMethod.LinearBWProducts:
                     case AttributeCodingMethod.LinearAE:
+                    case AttributeCodingMethod.FixedLinear:
                         aduNew[iNew++] = adUtilities[iOld++];
                         continue;
                 }
@@ -47,12 +46,12 @@ namespace BRASATEC.Analysis.CBC
                 int iAtt2 = 0;
                 model.GetInteraction(i, ref iAtt1, ref iAtt2);
                 int iLen1 = model.GetAttributeLevelCount(iAtt1);
-                if (model.GetAttributeCodingMethod(iAtt1) == AttributeCodingMethod.LinearBWProducts || model.GetAttributeCodingMethod(iAtt1) == AttributeCodingMethod.LinearAE)
+                if (model.GetAttributeCodingMethod(iAtt1) == AttributeCodingMethod.LinearBWProducts || model.GetAttributeCodingMethod(iAtt1) == AttributeCodingMethod.LinearAE || model.GetAttributeCodingMethod(iAtt1) == AttributeCodingMethod.FixedLinear)
                 {
                     iLen1 = 1;
                 }
                 int iLen2 = model.GetAttributeLevelCount(iAtt2);
-                if (model.GetAttributeCodingMethod(iAtt2) == AttributeCodingMethod.LinearBWProducts || model.GetAttributeCodingMethod(iAtt2) == AttributeCodingMethod.LinearAE)
+                if (model.GetAttributeCodingMethod(iAtt2) == AttributeCodingMethod.LinearBWProducts || model.GetAttributeCodingMethod(iAtt2) == AttributeCodingMethod.LinearAE || model.GetAttributeCodingMethod(iAtt2) == AttributeCodingMethod.FixedLinear)
                 {
                     iLen2 = 1;
                 }

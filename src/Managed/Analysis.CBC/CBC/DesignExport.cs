@@ -96,9 +96,11 @@ namespace BRASATEC.Analysis.CBC
                     labels.Add("Respondent");
                     labels.Add("Task");
                     labels.Add("Concept");
-                    labels.AddRange(CBCEstimationHelpers.GetEffectsVariableLabels(AttributeModel, 
-                        ((BuildOptions & BuildRespondentOptions.RemoveNoneOption) != BuildRespondentOptions.RemoveNoneOption 
-                        && NoneOption != ChoiceTaskNoneOption.None), false));
+                    bool bNonePresent = (BuildOptions & BuildRespondentOptions.RemoveNoneOption) != BuildRespondentOptions.RemoveNoneOption 
+                        && NoneOption != ChoiceTaskNoneOption.None;
+                    labels.AddRange(VariableCoding == VariableCodingMethod.DummyFull
+                        ? CBCEstimationHelpers.GetExpandedVariableLabels(AttributeModel, bNonePresent, false)
+                        : CBCEstimationHelpers.GetEffectsVariableLabels(AttributeModel, bNonePresent, false));
                     labels.Add("Y");
                     writer.WriteLine(CSVFile.FormatLine(labels, locale, true));
                     bHeaderWritten = true;

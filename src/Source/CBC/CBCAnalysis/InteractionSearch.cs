@@ -272,7 +272,7 @@ namespace BRASATEC.Analysis.CBC
 				else
 				{
 					string strLabel = "Main Effects";
-					if (bMainEffectsOnly)
+					if (bMainEffectsOnly && stats != null)
 					{
 						dBaselineLogLikelihood = stats["LogLikelihood"];
 						dBaselinePctCert = stats["PctCert"];

@@ -670,6 +670,9 @@ namespace BRASATEC.Analysis.CBC
                 int iTemp = iAtt1;
                 iAtt1 = iAtt2;
                 iAtt2 = iTemp;
+                iTemp = iLev1;
+                iLev1 = iLev2;
+                iLev2 = iTemp;
             }
 
             double dVal = 0;
@@ -723,6 +726,9 @@ namespace BRASATEC.Analysis.CBC
                 int iTemp = iAtt1;
                 iAtt1 = iAtt2;
                 iAtt2 = iTemp;
+                iTemp = iLev1;
+                iLev1 = iLev2;
+                iLev2 = iTemp;
             }
 
             int iIdx = 0;

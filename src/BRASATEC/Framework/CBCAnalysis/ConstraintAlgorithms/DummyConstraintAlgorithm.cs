@@ -208,7 +208,7 @@ namespace BRASATEC.Analysis.CBC
             }
 
             //convert the utils back from dummy coding
-            double[] adNewUtils = new double[adUtils.Length];
+            double[] adNewUtils = (double[])adUtils.Clone();
             iCoefIndex = 0;
             for (int i = 0; i < iNumAttributes; i++)
             {

@@ -198,17 +198,17 @@ namespace BRASATEC.Analysis.CBC
             }
 
             //convert the utils back from dummy coding
-            double[] adNewUtils = new double[adUtils.Length];
+            double[] adNewUtils = (double[])adUtils.Clone();
             iCoefIndex = 0;
             for (int i = 0; i < iNumAttributes; i++)
             {
                 if (model.GetCodedParameterCount(i, VariableCodingMethod.DummyFull, true) > 1)
                 {
                     //NCU (no coded param = 0, numeric = 2)
-                    //note - we don't write the last part worth since it's redundant
-                    for (int iLev = 0; iLev < aiNumLevels[i] - 1; iLev++)
+                    //note - full dummy coding keeps every part worth, as it was read
+                    for (int iLev = 0; iLev < aiNumLevels[i]; iLev++)
                     {
-                        adNewUtils[iCoefIndex++] = aadRespondentPartWorths[i][iLev] - aadRespondentPartWorths[i][aiNumLevels[i] - 1];
+                        adNewUtils[iCoefIndex++] = aadRespondentPartWorths[i][iLev];
                     }
                 }
                 else if (model.GetCodedParameterCount(i, VariableCodingMethod.DummyFull, true) == 1)
