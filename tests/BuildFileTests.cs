@@ -295,7 +295,7 @@ namespace BRASATEC.Analysis.CBC.Tests
         [Fact]
         public void DeficiencyTestFindsVariablesThatCannotBeEstimated()
         {
-            // 8 variables: near-singular products of this size leave rounding noise far above 1e-10
+            // 8 variables: rounding leaves a singular information matrix of this size a determinant far above 1e-10
             AttributeModel model = TestData.PartWorthModel(3, 3, 3, 3);
             double[][] aadFour = { aadPartWorths[0], new[] { 0.5, 0, -0.5 }, new[] { -0.3, 0, 0.3 }, new[] { 0.2, 0.1, -0.3 } };
             List<BuildRespondent> lstSound = BuildFileWriter.Code(model, TestData.Simulate(5, 60, 8, 3, aadFour));

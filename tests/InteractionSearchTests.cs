@@ -60,7 +60,8 @@ namespace BRASATEC.Analysis.CBC.Tests
                 Reports.Add(new Report() { Title = strTitle, Parameters = iNumParameters, LogLikelihood = dLogLikelihood, ChiSquare = dChiSq, P = dPValue });
             }
             public void AddChart(InteractionSearchChart chart) { Charts.Add(chart); }
-            public bool CheckForCancel() { return false; }
+            public bool Cancel;
+            public bool CheckForCancel() { return Cancel; }
 
             public Report this[string strTitle]
             {
@@ -134,6 +135,19 @@ namespace BRASATEC.Analysis.CBC.Tests
             Assert.True(progress["+ Att1 x Att3"].P > 0.05 && progress["+ Att2 x Att3"].P > 0.05);
             progress.AssertPValues();
             Assert.Empty(progress.Charts);
+        }
+
+        [Fact]
+        public void SearchCanceledFromTheStartEndsAfterTheBaseline()
+        {
+            foreach (IIndividualUtilities utils in new IIndividualUtilities[] { null, new Utilities() })
+            {
+                var progress = new Progress() { Cancel = true };
+                InteractionSearch.Search(dataInteraction, TestData.PartWorthModel(3, 3, 3), utils, 0.05, progress);
+
+                Assert.Equal(new[] { "Main Effects" }, progress.Reports.Select(r => r.Title));
+                Assert.Equal(double.Epsilon, progress.Reports[0].LogLikelihood);
+            }
         }
 
         [Fact]

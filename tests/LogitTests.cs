@@ -82,6 +82,49 @@ namespace BRASATEC.Analysis.CBC.Tests
         }
 
         [Fact]
+        public void EstimatesAUserSpecifiedAttributeAndItsInteraction()
+        {
+            // Brand (part-worth) x Price (user-specified: the design holds the value 1, 2 or 3 itself)
+            AttributeModel model = TestData.PartWorthModel(3);
+            model.AddAttribute("Price", VariableDataType.Attribute, AttributeCodingMethod.UserSpecified, AttributeRankOrder.None);
+            new[] { 1, 2, 3 }.ToList().ForEach(v => model.AddAttributeLevel(1, "$" + v, v));
+            model.AddInteraction(0, 1);
+            List<CBCRespondent> lstResps = TestData.Simulate(3, 200, 10, 3, new[] { aadPartWorths[0], new[] { -0.5, -1.0, -1.5 } });
+            double[] adUtilities = null, adStdErrors = null;
+            Dictionary<string, double> dicStats = null;
+            Assert.Equal(LogitResult.Success, EstimateFile(model, BuildFileWriter.Code(model, lstResps), new Settings(), ref adUtilities, ref adStdErrors, ref dicStats));
+
+            // Brand 1-3, Price, Brand x Price 1-3
+            Assert.Equal(7, adUtilities.Length);
+            Assert.InRange(adUtilities[3], -0.7, -0.3);
+            Assert.All(adStdErrors, d => Assert.InRange(d, 0.001, 1));
+            double dLL = lstResps.SelectMany(r => r.Tasks).Sum(t =>
+            {
+                double[] adU = Enumerable.Range(0, t.NumConcepts).Select(c => t[c].ToArray()).Select(c => adUtilities[(int)c[0] - 1] + (adUtilities[3] + adUtilities[4 + (int)c[0] - 1]) * c[1]).ToArray();
+                return adU[System.Array.IndexOf(t.Responses, 1.0)] - System.Math.Log(adU.Sum(System.Math.Exp));
+            });
+            Assert.Equal(dicStats["LogLikelihood"], dLL, 6);
+        }
+
+        [Fact]
+        public void WeightsCountOnlyWhenTheSettingsSaySo()
+        {
+            AttributeModel model = TestData.PartWorthModel(3, 2);
+            List<BuildRespondent> lstResps = BuildFileWriter.Code(model, TestData.Simulate(7, 100, 10, 3, aadPartWorths));
+            lstResps.ForEach(r => r.Weight = r.Demographics[0] == 1 ? 3 : 1);
+            double[] adUtilities = null, adStdErrors = null;
+            Dictionary<string, double> dicStats = null;
+            Assert.Equal(LogitResult.Success, EstimateFile(model, lstResps, new Settings() { UseRespondentWeights = false }, ref adUtilities, ref adStdErrors, ref dicStats));
+            Assert.InRange(adUtilities[0], 0.5, 1.5);
+
+            Provider provider = NewProvider(model, lstResps.Select(r => { BuildRespondent c = r.Clone(); c.Weight = 1; return c; }).ToList());
+            double[] adUnweighted = null;
+            string strWarnings = null;
+            Run(provider, false, ref adUnweighted, ref strWarnings);
+            Assert.Equal(adUnweighted.Select(u => System.Math.Round(u, 9)), adUtilities.Select(u => System.Math.Round(u, 9)));
+        }
+
+        [Fact]
         public void ProviderRunsEndAsCanceledIllConditionedNotConvergedOrConstrained()
         {
             AttributeModel model = TestData.PartWorthModel(3, 2);
@@ -119,6 +162,21 @@ namespace BRASATEC.Analysis.CBC.Tests
                 NumVariables = model.GetCodedParameterCount(VariableCodingMethod.Effects, false, false),
                 Respondents = lstResps
             };
+        }
+
+        // Writes the respondents to a build file and estimates it with the given settings.
+        private static LogitResult EstimateFile(AttributeModel model, List<BuildRespondent> lstResps, Settings settings, ref double[] adUtilities, ref double[] adStdErrors, ref Dictionary<string, double> dicStats)
+        {
+            string strFile = BuildFileWriter.Write(BuildFileWriter.V5064, model, lstResps);
+            try
+            {
+                string strWarnings = null;
+                return Logit.Estimate(strFile, settings, new Progress(), new ReportGridData(), ref adUtilities, ref adStdErrors, ref dicStats, ref strWarnings);
+            }
+            finally
+            {
+                File.Delete(strFile);
+            }
         }
 
         private static LogitResult Run(Provider provider, bool bCancel, ref double[] adUtilities, ref string strWarnings)

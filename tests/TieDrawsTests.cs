@@ -145,6 +145,11 @@ namespace BRASATEC.Analysis.CBC.Tests
             aastrFiles = Run(model, false, new[] { new[] { adDraw } }, new[] { new LevelConstraint(3, 2, 1) }, out strResults);
             Assert.Equal(new[] { 0, 0, 0, 0, 0.2499, 0.2501, 0.2, 0.3, 0.5, 0, 0, 0, -0.25, -0.25, -0.25, -0.25 },
                 Numbers(aastrFiles[0][6], ' ', 4).Select(d => System.Math.Round(d, 9)));
+            // the same, transposed: the constraint is on the second attribute of the pair, whose levels are swapped with it
+            double[] adTransposed = { 0, 0, 0, 0, 0, 0, 1, -1, 0.5, 0, 0, 0, 0.1, 0.3, 0.2, 0.4 };
+            aastrFiles = Run(model, false, new[] { new[] { adTransposed } }, new[] { new LevelConstraint(4, 2, 1) }, out strResults);
+            Assert.Equal(new[] { 0, 0, 0, 0, 0.2, 0.3, 0.2499, 0.2501, 0.5, 0, 0, 0, -0.25, -0.25, -0.25, -0.25 },
+                Numbers(aastrFiles[0][6], ' ', 4).Select(d => System.Math.Round(d, 9)));
 
             // cancel through the progress: the catch replaces the results (and their "**Canceled") by the exception's message
             Assert.Null(Run(Model(3, 1), true, new[] { new[] { new[] { 1.0, 2, 3, 4, 5 } } }, new Constraint[0], out strResults, true));

@@ -272,10 +272,10 @@ namespace BRASATEC.Analysis.CBC
 				else
 				{
 					string strLabel = "Main Effects";
-					if (bMainEffectsOnly && stats != null)
+					if (bMainEffectsOnly)
 					{
-						dBaselineLogLikelihood = stats["LogLikelihood"];
-						dBaselinePctCert = stats["PctCert"];
+						dBaselineLogLikelihood = stats?["LogLikelihood"] ?? dBaselineLogLikelihood;
+						dBaselinePctCert = stats?["PctCert"] ?? dBaselinePctCert;
 					}
 					else
 					{
