@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using BRASATEC.Data;
 using BRASATEC.Data.CBC;
 using BRASATEC.Data.Conjoint;
@@ -55,6 +56,20 @@ namespace BRASATEC.Analysis.CBC.Tests
                 ConstraintAlgorithm algorithm = ConstraintAlgorithm.CreateConstraintAlgorithm(c.Item2, c.Item1, model, c.Item3.Length);
                 AssertNear(c.Item4, algorithm.Constrain(c.Item3));
             }
+        }
+
+        [Fact]
+        public void DummyCodingReadsAUserSpecifiedAttributeInPlace()
+        {
+            // a user-specified Price (one parameter) before a three-level Brand: Brand 1 >= 2 ties 0.2 and 0.9, Price stays
+            AttributeModel model = new AttributeModel();
+            model.AddAttribute("Price", VariableDataType.Attribute, AttributeCodingMethod.UserSpecified, AttributeRankOrder.None);
+            model.AddAttributeLevel(0, "$1", 1);
+            model.AddAttributeLevel(0, "$2", 2);
+            model.AddAttribute("Brand", VariableDataType.Attribute, AttributeCodingMethod.PartWorth, AttributeRankOrder.None);
+            new[] { 1, 2, 3 }.ToList().ForEach(v => model.AddAttributeLevel(1, "B" + v, v));
+            ConstraintAlgorithm algorithm = ConstraintAlgorithm.CreateConstraintAlgorithm(new[] { new LevelConstraint(2, 1, 2) }, VariableCodingMethod.Dummy, model, 3);
+            AssertNear(new[] { -0.7, 0.5501, 0.5499 }, algorithm.Constrain(new[] { -0.7, 0.2, 0.9 }));
         }
 
         [Fact]

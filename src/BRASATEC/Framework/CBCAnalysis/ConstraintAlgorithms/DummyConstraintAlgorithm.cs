@@ -97,6 +97,7 @@ namespace BRASATEC.Analysis.CBC
                         break;
                     case AttributeCodingMethod.NumericLinear:
                     case AttributeCodingMethod.NumericLinearNonStandard:
+                    case AttributeCodingMethod.UserSpecified:
                         //This attribute has only one coded parameter                    
                         aadRespondentPartWorths[iAtt][0] = adUtils[iCoefIndex++];
                         break;
