@@ -126,10 +126,10 @@ namespace BRASATEC.Analysis.CBC.Tests
             Assert.Equal(-0.5, Numbers(aastrFiles[0][6], ' ', 4)[0], 9);
             Assert.Contains("\n1 < zero\t\t      50.0", strResults);
 
-            // two linears: the violation is counted, but tied only when the two attributes also interact
+            // two linears: the violation is counted and tied, whether or not the two attributes also interact
             Constraint[] twoLinears = new[] { new TwoLinearsConstraint(1, ConstraintComparator.GreaterThanEqual, 2) };
             aastrFiles = Run(Model(0, 2), false, new[] { new[] { new[] { 1.0, 2 }, new[] { 3.0, 1 } } }, twoLinears, out strResults);
-            Assert.Equal(new[] { 2.0, 1.5 }, Numbers(aastrFiles[0][6], ' ', 4));
+            Assert.Equal(new[] { 2.25005, 1.24995 }, Numbers(aastrFiles[0][6], ' ', 4).Select(d => System.Math.Round(d, 9)));
             Assert.Contains("\n1 > 2\t\t      50.0", strResults);
             AttributeModel model = Model(0, 2);
             model.AddInteraction(0, 1);
@@ -151,9 +151,14 @@ namespace BRASATEC.Analysis.CBC.Tests
             Assert.Equal(new[] { 0, 0, 0, 0, 0.2, 0.3, 0.2499, 0.2501, 0.5, 0, 0, 0, -0.25, -0.25, -0.25, -0.25 },
                 Numbers(aastrFiles[0][6], ' ', 4).Select(d => System.Math.Round(d, 9)));
 
-            // cancel through the progress: the catch replaces the results (and their "**Canceled") by the exception's message
+            // a level constraint on a linear attribute is neither enforced nor counted
+            aastrFiles = Run(Model(0, 1), false, aaadLinear, new[] { new LevelConstraint(1, 1, 2) }, out strResults);
+            Assert.Equal(-0.25, Numbers(aastrFiles[0][6], ' ', 4)[0], 9);
+            Assert.Contains("\n1, 1 > 2\t\t       0.0", strResults);
+
+            // cancel through the progress: the results keep their "**Canceled"
             Assert.Null(Run(Model(3, 1), true, new[] { new[] { new[] { 1.0, 2, 3, 4, 5 } } }, new Constraint[0], out strResults, true));
-            Assert.Equal(new System.OperationCanceledException().Message, strResults);
+            Assert.EndsWith("\n**Canceled", strResults);
         }
     }
 }

@@ -157,7 +157,7 @@ namespace BRASATEC.Analysis.CBC
                     if (iIter < Provider.MaxIterations)
                     {
                         if (timeSpent.TotalHours > 1)
-                            strMessage = string.Format("*Converged after {0} hours, {1} minutes.", timeSpent.Hours, timeSpent.Minutes);
+                            strMessage = string.Format("*Converged after {0} hours, {1} minutes.", (int)timeSpent.TotalHours, timeSpent.Minutes);
                         else if (timeSpent.TotalMinutes > 1)
                             strMessage = string.Format("*Converged after {0} minutes, {1} seconds.", timeSpent.Minutes, timeSpent.Seconds);
                         else
@@ -391,7 +391,9 @@ namespace BRASATEC.Analysis.CBC
                         int iChoices = adYValues.Length; // includes none, if present
 
                         // Expected Values of Y
-                        double[] adYHat = MatrixMath.Multiply(aadX, adUtilities).Select(x => Math.Exp(x)).ToArray();
+                        double[] adXBeta = MatrixMath.Multiply(aadX, adUtilities);
+                        double dMaxXBeta = adXBeta.Max();
+                        double[] adYHat = adXBeta.Select(x => Math.Exp(x - dMaxXBeta)).ToArray();
                         adYHat = adYHat.Select(x => x / adYHat.Sum()).ToArray();
 
                         // Expected Values of X across all attribute levels and none
@@ -533,6 +535,8 @@ namespace BRASATEC.Analysis.CBC
                         case AttributeCodingMethod.PiecewiseLinearSpline:
                         case AttributeCodingMethod.PiecewiseLinearSplineFixedOrigin:
                         case AttributeCodingMethod.AdditivityConstant:
+                            iCovariance += Provider.AttributeModel.GetCodedParameterCount(i, VariableCodingMethod.Unary, false);
+                            iIdx += Provider.AttributeModel.GetCodedParameterCount(i, VariableCodingMethod.Unary, true);
                             continue;   // no standard error is displayed for these codings...
 
                         case AttributeCodingMethod.Categorical:
@@ -863,7 +867,9 @@ namespace BRASATEC.Analysis.CBC
                     int iChoices = adYValues.Length; // includes none, if present
 
                     // Expected Values of Y
-                    double[] adYHat = MatrixMath.Multiply(aadX, adUtilities).Select(x => Math.Exp(x)).ToArray();
+                    double[] adXBeta = MatrixMath.Multiply(aadX, adUtilities);
+                    double dMaxXBeta = adXBeta.Max();
+                    double[] adYHat = adXBeta.Select(x => Math.Exp(x - dMaxXBeta)).ToArray();
                     adYHat = adYHat.Select(x => x / adYHat.Sum()).ToArray();
 
                     // Expected Values of X across all attribute levels and none

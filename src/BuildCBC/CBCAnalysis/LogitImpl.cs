@@ -534,6 +534,14 @@ namespace BRASATEC.Analysis.CBC {
                     adStdErrors[iStdErrorIndex++] = Math.Sqrt(aadCovar[iVariableIndex][iVariableIndex]);
                     iVariableIndex++;
                 }
+
+                // Standard and binary attributes have a variable for each level
+                else {
+                    for (var i = 0; i < Provider.AttributeInfo.GetAttributeLevelCount(iAttribute); i++) {
+                        adStdErrors[iStdErrorIndex++] = Math.Sqrt(aadCovar[iVariableIndex][iVariableIndex]);
+                        iVariableIndex++;
+                    }
+                }
             }
 
             for (var iAttr1 = 0; iAttr1 < Provider.AttributeInfo.AttributeCount - 1; iAttr1++) {

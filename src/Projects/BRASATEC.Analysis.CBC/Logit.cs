@@ -176,7 +176,7 @@ namespace BRASATEC.Analysis.CBC {
                 TimeSpan tsElapsed = DateTime.Now - dtStart;
                 if (i < Provider.MaxIterations) {
                     if (tsElapsed.TotalHours > 1) {
-                        strText = string.Format("*Converged after {0} hours, {1} minutes.", tsElapsed.Hours, tsElapsed.Minutes);
+                        strText = string.Format("*Converged after {0} hours, {1} minutes.", (int)tsElapsed.TotalHours, tsElapsed.Minutes);
                     }
                     else if (tsElapsed.TotalMinutes > 1) {
                         strText = string.Format("*Converged after {0} minutes, {1} seconds.", tsElapsed.Minutes, tsElapsed.Seconds);
@@ -398,7 +398,9 @@ namespace BRASATEC.Analysis.CBC {
                     double[] adY = (double[])respondent.Tasks[t].Y.Clone();
 
                     int iTaskNumRows = adY.Length;
-                    double[] adYHat = MatrixMath.Multiply(aadX, adUtilities).Select(x => Math.Exp(x)).ToArray();
+                    double[] adXBeta = MatrixMath.Multiply(aadX, adUtilities);
+                    double dMaxXBeta = adXBeta.Max();
+                    double[] adYHat = adXBeta.Select(x => Math.Exp(x - dMaxXBeta)).ToArray();
                     adYHat = adYHat.Select(x => x / adYHat.Sum()).ToArray();
 
                     adTmpSum1.InitializeZero();

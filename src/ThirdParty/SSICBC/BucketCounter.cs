@@ -323,7 +323,7 @@ namespace BRASATEC.Analysis.CBC
             if (ResponseType == ChoiceTaskResponseType.BestWorst) { this.TallyBestWorst(task); return; }
             if (!task.HasResponse) return;
             int n = task.NumConcepts;
-            this.ExtendLength(ref lstConceptChosen, n);
+            this.ExtendLength(ref lstConceptChosen, task.HasNoneConcept ? n : n + 1);
             double total = task.Responses.Sum();
             if (total != 0.0)
             {
@@ -389,19 +389,19 @@ namespace BRASATEC.Analysis.CBC
             if (NoneOption == ChoiceTaskNoneOption.ConceptMemberWithNone)
             {
                 int n = task.NumConcepts;
-                this.ExtendLength(ref lstConceptChosenBest, n);
+                this.ExtendLength(ref lstConceptChosenBest, task.HasNoneConcept ? n : n + 1);
                 int bestidx = task.Responses.IndexOf(r => r == 1.0);
                 if (bestidx != -1)
                 {
                     if (bestidx == task.NoneConceptIndex) lstConceptChosenBest[0]++;
-                    else lstConceptChosenBest[bestidx + 1]++;
+                    else lstConceptChosenBest[task.HasNoneConcept && bestidx > task.NoneConceptIndex ? bestidx : bestidx + 1]++;
                 }
-                this.ExtendLength(ref lstConceptChosenWorst, n);
+                this.ExtendLength(ref lstConceptChosenWorst, task.HasNoneConcept ? n : n + 1);
                 int worstidx = task.Responses.IndexOf(r => r == -1.0);
                 if (worstidx != -1)
                 {
                     if (worstidx == task.NoneConceptIndex) lstConceptChosenWorst[0]++;
-                    else lstConceptChosenWorst[worstidx + 1]++;
+                    else lstConceptChosenWorst[task.HasNoneConcept && worstidx > task.NoneConceptIndex ? worstidx : worstidx + 1]++;
                 }
             }
             else

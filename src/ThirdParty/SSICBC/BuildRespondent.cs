@@ -35,7 +35,7 @@ namespace BRASATEC.Analysis.CBC
             {
                 demographics = (double[])Demographics.Clone();
             }
-            return new BuildRespondent() { ID = ID.Copy(), Weight = this.Weight, Demographics = demographics, Tasks = Tasks.Select(t => t.Clone()).ToArray() };
+            return new BuildRespondent() { ID = ID.Copy(), Weight = this.Weight, Demographics = demographics, Tasks = Tasks?.Select(t => t.Clone()).ToArray() };
         }
 
         public int GetSerializedSize(bool includeid)

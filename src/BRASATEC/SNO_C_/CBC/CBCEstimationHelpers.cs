@@ -45,6 +45,10 @@ namespace BRASATEC.Analysis.CBC
                 int iAtt1 = 0;
                 int iAtt2 = 0;
                 model.GetInteraction(i, ref iAtt1, ref iAtt2);
+                if (model.GetAttributeCodingMethod(iAtt1) == AttributeCodingMethod.Constant || model.GetAttributeCodingMethod(iAtt2) == AttributeCodingMethod.Constant)
+                {
+                    continue;
+                }
                 int iLen1 = model.GetAttributeLevelCount(iAtt1);
                 if (model.GetAttributeCodingMethod(iAtt1) == AttributeCodingMethod.LinearBWProducts || model.GetAttributeCodingMethod(iAtt1) == AttributeCodingMethod.LinearAE || model.GetAttributeCodingMethod(iAtt1) == AttributeCodingMethod.FixedLinear)
                 {
@@ -264,6 +268,10 @@ namespace BRASATEC.Analysis.CBC
                 int iAtt1 = 0;
                 int iAtt2 = 0;
                 model.GetInteraction(i, ref iAtt1, ref iAtt2);
+                if (model.GetAttributeCodingMethod(iAtt1) == AttributeCodingMethod.Constant || model.GetAttributeCodingMethod(iAtt2) == AttributeCodingMethod.Constant)
+                {
+                    continue;
+                }
                 if (model.GetCodedParameterCount(iAtt1, VariableCodingMethod.Effects, true) > 1 && model.GetCodedParameterCount(iAtt2, VariableCodingMethod.Effects, true) > 1)
                 {
                     for (int j = 0; j < model.GetAttributeLevelCount(iAtt1); j++)
@@ -357,6 +365,10 @@ namespace BRASATEC.Analysis.CBC
                 int iAtt1 = 0;
                 int iAtt2 = 0;
                 model.GetInteraction(i, ref iAtt1, ref iAtt2);
+                if (model.GetAttributeCodingMethod(iAtt1) == AttributeCodingMethod.Constant || model.GetAttributeCodingMethod(iAtt2) == AttributeCodingMethod.Constant)
+                {
+                    continue;
+                }
                 if (model.GetCodedParameterCount(iAtt1, VariableCodingMethod.Effects, true) > 1 && model.GetCodedParameterCount(iAtt2, VariableCodingMethod.Effects, true) > 1)
                 {
                     for (int j = 0; j < model.GetCodedParameterCount(iAtt1, VariableCodingMethod.Effects, false); j++)

@@ -175,7 +175,7 @@ namespace BRASATEC.Analysis.CBC
             int index = 0;
             for (int att = 0; att < iNumAttributes; att++)
             {
-                dUtilSum += adUtilities[index + aiLevels[att] - 1];
+                dUtilSum += aiNumLevels[att] == 1 ? adUtilities[index] * aiLevels[att] : adUtilities[index + aiLevels[att] - 1];
                 index += aiNumLevels[att];
             }
 
@@ -185,9 +185,9 @@ namespace BRASATEC.Analysis.CBC
                 {
                     int iAtt1 = aaiInteractions[att][0];
                     int iAtt2 = aaiInteractions[att][1];
-                    int iAttLevel1 = aiLevels[iAtt1] - 1;
-                    int iAttLevel2 = aiLevels[iAtt2] - 1;
-                    dUtilSum += adUtilities[index + iAttLevel1 * aiNumLevels[iAtt2] + iAttLevel2];
+                    int iAttLevel1 = aiNumLevels[iAtt1] == 1 ? 0 : aiLevels[iAtt1] - 1;
+                    int iAttLevel2 = aiNumLevels[iAtt2] == 1 ? 0 : aiLevels[iAtt2] - 1;
+                    dUtilSum += adUtilities[index + iAttLevel1 * aiNumLevels[iAtt2] + iAttLevel2] * (aiNumLevels[iAtt1] == 1 ? aiLevels[iAtt1] : 1) * (aiNumLevels[iAtt2] == 1 ? aiLevels[iAtt2] : 1);
                     index += aiNumLevels[iAtt1] * aiNumLevels[iAtt2];
                 }
             }

@@ -54,7 +54,7 @@ namespace BRASATEC.Analysis.CBC
             IRespondentFilterInfo respfilters, CultureInfo locale)
         {
             // open the file
-            return new DesignExport()
+            DesignExport export = new DesignExport()
             {
                 strFileName = strFile,
                 writer = new StreamWriter(File.Create(strFile, 1024 * 1024 * 128, FileOptions.RandomAccess)),
@@ -71,6 +71,9 @@ namespace BRASATEC.Analysis.CBC
                 RespondentFilterInfo = respfilters,
                 locale = locale
             };
+            // the finalizer closes the writer, so its file stream must not be finalized and closed before it
+            GC.SuppressFinalize(export.writer.BaseStream);
+            return export;
         }
         public bool AddRespondent(CBCRespondent resp, ref string strResults)
         {
@@ -120,10 +123,10 @@ namespace BRASATEC.Analysis.CBC
 
                             for (int v = 0; v < buildresp.Tasks[t].X.ColumnCount(); v++)
                             {
-                                values.Add(buildresp.Tasks[t].X[x, v].ToString());
+                                values.Add(buildresp.Tasks[t].X[x, v].ToString(locale));
                             }
 
-                            values.Add(buildresp.Tasks[t].Y[x].ToString());
+                            values.Add(buildresp.Tasks[t].Y[x].ToString(locale));
                             writer.WriteLine(CSVFile.FormatLine(values, locale, true));
 
                         }

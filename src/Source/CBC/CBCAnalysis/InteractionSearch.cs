@@ -79,7 +79,7 @@ namespace BRASATEC.Analysis.CBC
 			else
 			{
 				// clear any potential interactions from the estimation file that are already present in the model
-				if (AttributeModel.InteractionCount > 0) AttributeModel.RemoveInteraction(0);
+				while (AttributeModel.InteractionCount > 0) AttributeModel.RemoveInteraction(0);
 
 				// generate a special dataset with clear utility effects for each attribute (in each respondent)
 				RespondentList<BuildRespondent> lstMainEffects;
@@ -136,7 +136,7 @@ namespace BRASATEC.Analysis.CBC
 			bool bMainEffectsOnly = (iAtt1 == -1 && iAtt2 == -1);
 
 			// clear the interaction terms in the model
-			if (AttributeModel.InteractionCount > 0) AttributeModel.RemoveInteraction(0);
+			while (AttributeModel.InteractionCount > 0) AttributeModel.RemoveInteraction(0);
 
 			// if we're testing multiple attributes, add in this interaction effect to the attribute model
 			if (!bMainEffectsOnly)
@@ -298,6 +298,9 @@ namespace BRASATEC.Analysis.CBC
 			// are there any attempts to code unsupported interactions
 			// we do not support any interactions involving competitive coding types
 			if (acm1 == AttributeCodingMethod.Competitive || acm2 == AttributeCodingMethod.Competitive)
+				return;
+			// or constant coding, which has 0 parameters and it causes the utility coding to fail
+			if (acm1 == AttributeCodingMethod.Constant || acm2 == AttributeCodingMethod.Constant)
 				return;
 
 			var interaction = GenerateAttributeTable(AttributeModel, iAtt1, iAtt2);

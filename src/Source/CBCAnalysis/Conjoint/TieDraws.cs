@@ -255,7 +255,8 @@ namespace BRASATEC.Analysis.CBC
             }
             catch (Exception exc)
             {
-                strResults = exc.Message;
+                strResults = exc is OperationCanceledException ? strResults : exc.Message;
+                progress.HideProgress();
                 return false;
             }
             finally
@@ -346,7 +347,7 @@ namespace BRASATEC.Analysis.CBC
 
                             this.Constraints.GetLevelConstraint(i, ref iAtt, ref iLevel, ref iLevel2);
 
-                            if (aadRespondentPartWorthSums[iAtt][iLevel] < aadRespondentPartWorthSums[iAtt][iLevel2])
+                            if (aaiEffects[iAtt][iAtt] > 0 && aadRespondentPartWorthSums[iAtt][iLevel] < aadRespondentPartWorthSums[iAtt][iLevel2])
                                 aiViolations[i]++;
                             break;
                         }
@@ -463,7 +464,7 @@ namespace BRASATEC.Analysis.CBC
                                     break;
                                 if (aaiEffects[nAtt2][nAtt2] >= 0)
                                     break;
-                                if (aaiEffects[nAtt1][nAtt2] <= 0)
+                                if (nAtt1 == nAtt2)
                                     break;
 
                                 if (lessGreat == ConstraintComparator.ConstraintComparator_Greater && aadRespondentPartWorthSums[nAtt1][0] < aadRespondentPartWorthSums[nAtt2][0])

@@ -123,7 +123,15 @@ namespace BRASATEC.Analysis.CBC
             bfr.ulFileLength = Convert.ToUInt64(fi.Length);
             bfr.mmf = MemoryMappedFile.CreateFromFile(strFile, FileMode.Open, UniqueIdentifier.Generate(), fi.Length, MemoryMappedFileAccess.Read);
 
-            bfr.ReadBuildFileHeader();
+            try
+            {
+                bfr.ReadBuildFileHeader();
+            }
+            catch
+            {
+                bfr.Dispose();
+                throw;
+            }
 
             return bfr;
         }
@@ -385,7 +393,10 @@ namespace BRASATEC.Analysis.CBC
                 if (idx == 0) // First respondent follows the respondent data header (8) and two 4-byte fields.
                     roi.Offset = uiRespondentDataOffset + 8 + 4 + 4;
                 else
+                {
+                    MeasureRespondents(idx - 1);
                     roi.Offset = dicOffsets[idx - 1].Offset + dicOffsets[idx - 1].Length;
+                }
 
                 roi.Length = 0;
 
@@ -420,6 +431,8 @@ namespace BRASATEC.Analysis.CBC
 
                         iOffset += iNumZs * 8;
                     }
+                    else
+                        adZ = null;
                 }
                 else
                     adZ = null;
@@ -491,7 +504,10 @@ namespace BRASATEC.Analysis.CBC
                 if (idx == 0) // First respondent follows the respondent data header (8) and two 4-byte fields.
                     roi.Offset = uiRespondentDataOffset + 8 + 4 + 4;
                 else
+                {
+                    MeasureRespondents(idx - 1);
                     roi.Offset = dicOffsets[idx - 1].Offset + dicOffsets[idx - 1].Length;
+                }
 
                 roi.Length = 0;
 
@@ -586,7 +602,10 @@ namespace BRASATEC.Analysis.CBC
                 if (idx == 0) // First respondent follows the respondent data header (8) and two 4-byte fields.
                     roi.Offset = uiRespondentDataOffset + 8 + 4 + 4;
                 else
+                {
+                    MeasureRespondents(idx - 1);
                     roi.Offset = dicOffsets[idx - 1].Offset + dicOffsets[idx - 1].Length;
+                }
 
                 roi.Length = 0;
 
@@ -689,7 +708,10 @@ namespace BRASATEC.Analysis.CBC
                 if (idx == 0) // First respondent follows the respondent data header (8) and two 4-byte fields.
                     roi.Offset = uiRespondentDataOffset + 8 + 4 + 4;
                 else
+                {
+                    MeasureRespondents(idx - 1);
                     roi.Offset = dicOffsets[idx - 1].Offset + dicOffsets[idx - 1].Length;
+                }
 
                 roi.Length = 0;
 
@@ -841,6 +863,23 @@ namespace BRASATEC.Analysis.CBC
                         NumericRespondentIDs = false;
                 }
             }
+        }
+
+        /// <summary>
+        /// The older versions store no respondent offsets: a record starts where the one before it ends, and its length is
+        /// known once it is read. Reads every record up to idx whose length is not known yet.
+        /// </summary>
+        private void MeasureRespondents(int idx)
+        {
+            int iFirst = idx;
+            while (iFirst >= 0 && (!dicOffsets.ContainsKey(iFirst) || dicOffsets[iFirst].Length == 0))
+                iFirst--;
+
+            double dRespWeight = 0;
+            List<Double[,]> X = new List<Double[,]>();
+            List<Double[]> Y = new List<Double[]>();
+            for (int ii = iFirst + 1; ii <= idx; ii++)
+                GetRespondent(ii, ref dRespWeight, ref X, ref Y);
         }
 
         private static void CheckLength(MemoryMappedViewAccessor va, long lPosition, long lCount, int iItemSize)
