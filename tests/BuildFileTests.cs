@@ -243,8 +243,16 @@ namespace BRASATEC.Analysis.CBC.Tests
             string strFile = BuildFileWriter.Write(uiVersion, model, lstResps);
             try
             {
-                using (CBCBuildFileReader reader = CBCBuildFileReader.Open(strFile), reader4 = CBCBuildFileReader.Open(strFile))
+                using (CBCBuildFileReader reader = CBCBuildFileReader.Open(strFile), reader4 = CBCBuildFileReader.Open(strFile), readerIDs = CBCBuildFileReader.Open(strFile))
                 {
+                    // every ID before any respondent's data, then the last respondent's data
+                    Assert.Equal(lstResps.Select(r => r.ID), Enumerable.Range(0, 3).Select(readerIDs.GetRespondentID));
+                    double dLastWeight = 0;
+                    List<double[,]> lstLastX = new List<double[,]>();
+                    List<double[]> lstLastY = new List<double[]>();
+                    readerIDs.GetRespondent(2, ref dLastWeight, ref lstLastX, ref lstLastY);
+                    Assert.Equal(lstResps[2].Tasks.Select(t => t.X), lstLastX);
+
                     Assert.Equal(3, reader.NumRespondents);
                     Assert.Null(reader.EngineSettings);
                     for (int r = 0; r < 3; r++)

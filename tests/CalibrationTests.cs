@@ -45,6 +45,33 @@ namespace BRASATEC.Analysis.CBC.Tests
             }
         }
 
+        [Fact]
+        public void CalibratesALinearAttributeByItsLevelNumber()
+        {
+            // a 3-level attribute, then a linear Price: one utility, times the level
+            AttributeModel model = TestData.PartWorthModel(3);
+            model.AddAttribute("Price", VariableDataType.Attribute, AttributeCodingMethod.Numeric, AttributeRankOrder.None);
+            for (int l = 1; l <= 3; l++)
+            {
+                model.AddAttributeLevel(1, "P" + l, l);
+            }
+            double[][] aadLinear = { new[] { 1.0, 0, -1, -0.5 }, new[] { -0.4, 0.2, 0.2, 0.8 } };
+            int[][] aaiConcepts = { new[] { 1, 1 }, new[] { 2, 2 }, new[] { 3, 3 }, new[] { 2, 3 } };
+            string strCalib = string.Concat(from r in new[] { 0, 1 }
+                                            from c in aaiConcepts
+                                            let dSum = aadLinear[r][c[0] - 1] + aadLinear[r][3] * c[1]
+                                            select string.Format(CultureInfo.InvariantCulture, "{0} {1} {2} {3:R}\n", r + 1, c[0], c[1], 100 * Logistic(0.5 + 2 * dSum)));
+
+            var run = Run(strCalib, false, null, model, aadLinear, new[] { 3, 1 });
+
+            Assert.True(run.OK, run.Results);
+            for (int r = 0; r < 2; r++)
+            {
+                Assert.Equal(1.0, run.Fits[r], 9);
+                AssertUtilities(aadLinear[r].Select(u => u * 2 + 0.5 / 2), run.Utilities[r]);
+            }
+        }
+
         [Theory]
         [InlineData("1 1 1 50\n1 2 2 60\n", "The utility file contains a respondent not present in the calibration file.")]
         [InlineData("1 1 50\n2 1 50\n", "The utility file contains a different number of attributes than the calibration file.")]
@@ -96,18 +123,24 @@ namespace BRASATEC.Analysis.CBC.Tests
         }
 
         // Writes the two respondents' utility file and the calibration text, calibrates on a 0-100 scale and reads the output back.
-        private static (bool OK, string Results, double[] Fits, double[][] Utilities, int[][] Interactions) Run(string strCalib, bool bGenerate, IProgressMeter meter)
+        // (or the given model and utilities, with the level counts that the output file should have)
+        private static (bool OK, string Results, double[] Fits, double[][] Utilities, int[][] Interactions) Run(string strCalib, bool bGenerate, IProgressMeter meter,
+            AttributeModel model = null, double[][] aadUtils = null, int[] aiOutLevels = null)
         {
             string[] astrFiles = { TestData.TempFile(".hbu"), TestData.TempFile(".cal"), TestData.TempFile(".hbu") };
             try
             {
-                AttributeModel model = TestData.PartWorthModel(3, 2);
-                model.AddInteraction(0, 1);
+                if (model == null)
+                {
+                    model = TestData.PartWorthModel(3, 2);
+                    model.AddInteraction(0, 1);
+                }
+                aadUtils = aadUtils ?? aadUtilities;
                 using (LegacyUtilityFileWriter writer = LegacyUtilityFileWriter.Create(astrFiles[0]))
                 {
                     writer.WriteHeader(model, false);
-                    writer.WriteRespondent(1, 0.5, false, aadUtilities[0]);
-                    writer.WriteRespondent(2, 0.5, false, aadUtilities[1]);
+                    writer.WriteRespondent(1, 0.5, false, aadUtils[0]);
+                    writer.WriteRespondent(2, 0.5, false, aadUtils[1]);
                 }
                 File.WriteAllText(astrFiles[1], strCalib);
                 string strResults = null;
@@ -128,7 +161,7 @@ namespace BRASATEC.Analysis.CBC.Tests
                     using (LegacyUtilityFileReader reader = LegacyUtilityFileReader.Open(astrFiles[2]))
                     {
                         reader.ReadHeader(ref iAttributes, ref aiLevels, ref aenumCodings, ref aaiInteractions, ref astrLabels, ref bNone);
-                        Assert.Equal(new[] { 3, 2 }, aiLevels);
+                        Assert.Equal(aiOutLevels ?? new[] { 3, 2 }, aiLevels);
                         Assert.False(bNone);
                         while (reader.ReadNextRespondent(ref iRespNum, ref dFit, ref iDuration, ref adVariables, ref adUtilities))
                         {

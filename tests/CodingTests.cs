@@ -83,6 +83,10 @@ namespace BRASATEC.Analysis.CBC.Tests
             var worstOnly = Code(task, ChoiceTaskResponseType.BestAndWorst, ChoiceTaskNoneOption.NoneNotSet, BuildRespondentOptions.RemoveBestResponses);
             Assert.Equal(new double[] { 0, 0, 1 }, Assert.Single(worstOnly.Tasks).Y);
             Assert.Equal(new double[] { -1, 0, -1 }, Row(worstOnly.Tasks[0].X, 0));
+
+            var noBest = Code(Task(new double[] { 0, 0, -1 }, bNone: false), ChoiceTaskResponseType.BestAndWorst, ChoiceTaskNoneOption.NoneNotSet);
+            Assert.Equal(new double[] { 0, 0, 1 }, Assert.Single(noBest.Tasks).Y);
+            Assert.Equal(new double[] { -1, 0, -1 }, Row(noBest.Tasks[0].X, 0));
         }
 
         [Fact]
@@ -134,6 +138,60 @@ namespace BRASATEC.Analysis.CBC.Tests
         }
 
         [Fact]
+        public void ExportsNumbersInTheGivenLocale()
+        {
+            string strFile = TestData.TempFile(".csv");
+            CultureInfo current = System.Threading.Thread.CurrentThread.CurrentCulture;
+            CultureInfo comma = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+            comma.NumberFormat.NumberDecimalSeparator = ",";
+            try
+            {
+                System.Threading.Thread.CurrentThread.CurrentCulture = comma;
+                using (DesignExport export = DesignExport.Create(strFile, Model, null, ChoiceTaskNoneOption.NoneIsConcept, BuildRespondentOptions.Reserved,
+                    VariableCodingMethod.Effects, ChoiceTaskResponseType.SingleChoice, 1.0, null, CultureInfo.InvariantCulture))
+                {
+                    string strResults = string.Empty;
+                    Assert.True(export.AddRespondent(Respondent(Task(new double[] { 0, 2, 2, 0 })), ref strResults));
+                }
+                Assert.Equal("7,1,2,0,1,-1,0,0.5", File.ReadAllLines(strFile)[2]);
+            }
+            finally
+            {
+                System.Threading.Thread.CurrentThread.CurrentCulture = current;
+                File.Delete(strFile);
+            }
+        }
+
+        [Fact]
+        public void ExportNeverDisposedKeepsEveryRow()
+        {
+            string strFile = TestData.TempFile(".csv");
+            try
+            {
+                // made on a thread of its own, so that no stack keeps the export alive
+                var thread = new System.Threading.Thread(() =>
+                {
+                    DesignExport export = DesignExport.Create(strFile, Model, null, ChoiceTaskNoneOption.NoneIsConcept, BuildRespondentOptions.Reserved,
+                        VariableCodingMethod.Effects, ChoiceTaskResponseType.SingleChoice, 1.0, null, CultureInfo.InvariantCulture);
+                    string strResults = string.Empty;
+                    export.AddRespondent(Respondent(Task(new double[] { 0, 1, 0, 0 })), ref strResults);
+                });
+                thread.Start();
+                thread.Join();
+                for (int i = 0; i < 2; i++)
+                {
+                    System.GC.Collect();
+                    System.GC.WaitForPendingFinalizers();
+                }
+                Assert.Equal(5, File.ReadAllLines(strFile).Length);
+            }
+            finally
+            {
+                File.Delete(strFile);
+            }
+        }
+
+        [Fact]
         public void ExportsFullDummyDesignWithOneColumnPerLevel()
         {
             string strFile = TestData.TempFile(".csv");
@@ -167,6 +225,18 @@ namespace BRASATEC.Analysis.CBC.Tests
             counter.ReportToGrid(grid);
             Assert.Contains("2\t1.50000\t50.00000", grid.ToString());
             Assert.Contains("NONE\t1.00000\t33.33333", grid.ToString());
+
+            // a task without its none concept counts its concepts all the same
+            var noNone = BucketCounter.Create(ChoiceTaskResponseType.SingleChoice, ChoiceTaskNoneOption.ConceptMemberWithNone, null);
+            noNone.Tally(Respondent(Task(new double[] { 0, 0, 1 }, bNone: false)));
+            Assert.Equal(new double[] { 0, 0, 0, 1 }, noNone.ConceptChosen);
+
+            // best/worst: the none first in one task, absent in the other; concepts counted in order, the none skipped
+            var bw = BucketCounter.Create(ChoiceTaskResponseType.BestWorst, ChoiceTaskNoneOption.ConceptMemberWithNone, null);
+            var noneFirst = new ChoiceTask(new[] { new double[] { 0, 0 }, new double[] { 1, 1 }, new double[] { 2, 2 }, new double[] { 3, 1 } }, new double[] { 0, -1, 0, 1 }, 0);
+            bw.Tally(Respondent(noneFirst, Task(new double[] { -1, 0, 1 }, bNone: false)));
+            Assert.Equal(new double[] { 0, 0, 0, 2 }, bw.ConceptChosenBest);
+            Assert.Equal(new double[] { 0, 2, 0, 0 }, bw.ConceptChosenWorst);
         }
 
         [Fact]

@@ -92,6 +92,34 @@ namespace BRASATEC.Analysis.CBC.Tests
         }
 
         [Fact]
+        public void ReportsTheStandardErrorOfEachVariableAfterAUserSpecifiedAttribute()
+        {
+            // a user-specified Price (the value in the design) before a part-worth Brand
+            AttributeModel model = new AttributeModel();
+            model.AddAttribute("Price", VariableDataType.Numeric, AttributeCodingMethod.PiecewiseLinearSplineFixedOrigin, AttributeRankOrder.None);
+            model.AddAttribute("Brand", VariableDataType.Attribute, AttributeCodingMethod.PartWorth, AttributeRankOrder.None);
+            for (int l = 1; l <= 3; l++)
+            {
+                model.AddAttributeLevel(0, "$" + l, l);
+                model.AddAttributeLevel(1, "B" + l, l);
+            }
+            double[][] aadPartWorths = { new[] { 0.5, 0, -0.5 }, new[] { 1.0, 0, -1 } };
+            Provider provider = new Provider(model, aadPartWorths, aadPartWorths, aadPartWorths);
+            ReportGridData grid = new ReportGridData();
+            IEmpiricalBayesUtilities utils = null;
+
+            Assert.Equal(LogitResult.Success, EmpiricalBayes.Estimate(provider, new Progress(), grid, ref utils));
+
+            string[] astrLines = grid.ToString().Split('\n');
+            // Price gets no standard error (its coding shows none); Brand's follow it
+            foreach (string strLabel in new[] { "B1", "B2", "B3" })
+            {
+                string[] astrCells = astrLines.First(l => l.StartsWith(strLabel + "\t")).Split('\t');
+                Assert.InRange(double.Parse(astrCells[2], System.Globalization.CultureInfo.InvariantCulture), 0.01, 1);
+            }
+        }
+
+        [Fact]
         public void RatingsAndGivenConstraintsHoldAgainstTheChoices()
         {
             // Choices put level 3 first and level 2 above level 1 on both attributes.

@@ -51,6 +51,19 @@ namespace BRASATEC.Analysis.CBC.Tests
             model.AddInteraction(0, 1);
             Assert.Equal(new double[] { 1, 2, 3, 4 }, CBCEstimationHelpers.Expand(new double[] { 1, 2, 3, 4 }, model, true));
             Assert.Equal(new double[] { 1, 2, 3, 4 }, CBCEstimationHelpers.Compress(new double[] { 1, 2, 3, 4 }, model, true));
+
+            // an interaction with a constant attribute has no utilities, nor labels
+            model = TestData.PartWorthModel(3, 2);
+            model.AddAttribute("Const", VariableDataType.Attribute, AttributeCodingMethod.Constant, AttributeRankOrder.None);
+            model.AddAttributeLevel(2, "C1", 1);
+            model.AddAttributeLevel(2, "C2", 2);
+            model.AddInteraction(0, 2);
+            model.AddInteraction(1, 2);
+            adExpanded = CBCEstimationHelpers.Expand(new double[] { 1, 2, 0.5, -1 }, model, true);
+            Assert.Equal(new double[] { 1, 2, -3, 0.5, -0.5, -1 }, adExpanded);
+            Assert.Equal(new double[] { 1, 2, 0.5, -1 }, CBCEstimationHelpers.Compress(adExpanded, model, true));
+            Assert.Equal(new[] { "A1L1", "A1L2", "A1L3", "A2L1", "A2L2", "NONE" }, CBCEstimationHelpers.GetExpandedVariableLabels(model, true, false));
+            Assert.Equal(new[] { "A1L1", "A1L2", "A2L1", "NONE" }, CBCEstimationHelpers.GetEffectsVariableLabels(model, true, false));
         }
 
         [Fact]

@@ -18,6 +18,17 @@ namespace BRASATEC.Analysis.CBC.Tests
         private static readonly Data dataInteraction = Simulate((a, s) => a.Select((l, i) => aadPartWorths[i][(int)l - 1] * s).Sum()
             + (a[0] == 1 ? (a[1] == 1 ? 1.5 : a[1] == 2 ? -1.5 : 0) : 0));
 
+        // the three attributes, an excluded fourth, and interactions left in the model by an earlier estimation
+        private static AttributeModel Model()
+        {
+            AttributeModel model = TestData.PartWorthModel(3, 3, 3);
+            model.AddAttribute("Const", VariableDataType.Attribute, AttributeCodingMethod.Constant, AttributeRankOrder.None);
+            model.AddAttributeLevel(3, "C", 1);
+            model.AddInteraction(0, 1);
+            model.AddInteraction(1, 2);
+            return model;
+        }
+
         private class Data : ICBCData
         {
             public List<CBCRespondent> Resps;
@@ -108,7 +119,7 @@ namespace BRASATEC.Analysis.CBC.Tests
         public void SearchChartsTheInteractingPairOnly()
         {
             var progress = new Progress();
-            InteractionSearch.Search(dataInteraction, TestData.PartWorthModel(3, 3, 3), null, 0.05, progress);
+            InteractionSearch.Search(dataInteraction, Model(), null, 0.05, progress);
 
             Assert.Equal(astrLabels, progress.Reports.Select(r => r.Title));
             Assert.Equal(new[] { 6, 10, 10, 10 }, progress.Reports.Select(r => r.Parameters));
@@ -127,7 +138,7 @@ namespace BRASATEC.Analysis.CBC.Tests
         public void SearchWithIndividualUtilitiesTestsPairsAgainstThem()
         {
             var progress = new Progress();
-            InteractionSearch.Search(dataInteraction, TestData.PartWorthModel(3, 3, 3), new Utilities(), 0.05, progress);
+            InteractionSearch.Search(dataInteraction, Model(), new Utilities(), 0.05, progress);
 
             Assert.Equal(astrLabels, progress.Reports.Select(r => r.Title));
             Assert.Equal(new[] { 1, 5, 5, 5 }, progress.Reports.Select(r => r.Parameters));

@@ -93,6 +93,11 @@ namespace BRASATEC.Analysis.CBC.Tests
                     BuildRespondent cloneCopy = new BuildRespondent();
                     cloneCopy.Deserialize(va, true);
                     Assert.Equal(9, cloneCopy.Tasks[0].X[0, 0]);
+                    // a respondent without tasks reads back with none, and clones
+                    new BuildRespondent() { ID = "R2", Tasks = new BuildRespondent.Task[0] }.Serialize(va, true);
+                    BuildRespondent empty = new BuildRespondent();
+                    empty.Deserialize(va, true);
+                    Assert.Null(empty.Clone().Tasks);
                 }
                 Assert.Equal("R1", copy.ID);
                 Assert.Equal(2.5, copy.Weight);
