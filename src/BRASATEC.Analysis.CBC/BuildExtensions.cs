@@ -13,12 +13,12 @@ namespace BRASATEC.Analysis.CBC
     {
         public static BuildRespondent ToBuildResp(this CBCRespondent resp, IAttributeModel model, IChoiceTaskListInfo taskfilters, ChoiceTaskResponseType response, ChoiceTaskNoneOption none, VariableCodingMethod varcoding, BuildRespondentOptions options = BuildRespondentOptions.Reserved)
         {
-            BuildRespondent become = new BuildRespondent();
+            BuildRespondent buildresp = new BuildRespondent();
 
-            become.ID = resp.ID.Copy();
+            buildresp.ID = resp.ID.Copy();
 
             if (resp.Demographics != null)
-                become.Demographics = (double[])resp.Demographics.Clone();
+                buildresp.Demographics = (double[])resp.Demographics.Clone();
 
             List<BuildRespondent.Task> tasks = new List<BuildRespondent.Task>();
             for (int i = 0; i < resp.TaskCount; i++) {
@@ -76,9 +76,9 @@ namespace BRASATEC.Analysis.CBC
                 }
             }
 
-            become.Tasks = tasks.Where(t => t != null).ToArray();
+            buildresp.Tasks = tasks.Where(t => t != null).ToArray();
 
-            return become;
+            return buildresp;
         }        
 
         private static void AddRange<T>(List<T> lst, IEnumerable<T> col)

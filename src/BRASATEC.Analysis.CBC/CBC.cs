@@ -17,12 +17,12 @@ namespace BRASATEC.Analysis.CBC
 			filData = CBCBuildFileReader.Open(strBuildFile);
 			model = new BRASATEC.Data.Conjoint.AttributeModel();
 			List<RespondentFilter> lstFilters = new List<RespondentFilter>();
-			ChoiceTaskNoneOption tmpNone = ChoiceTaskNoneOption.None; bool tmpQCutTasks = true;
+			ChoiceTaskNoneOption tmpNone = ChoiceTaskNoneOption.None; bool tmpEstimateNone = true;
 			VariableCodingMethod tmpVarCoding = VariableCodingMethod.Natural;
-			filData.ReadProjectData(ref model, ref lstFilters, ref tmpNone, ref tmpQCutTasks, ref tmpVarCoding);
+			filData.ReadProjectData(ref model, ref lstFilters, ref tmpNone, ref tmpEstimateNone, ref tmpVarCoding);
 			NoneOption = tmpNone;
-			VariableLabels = CBCEstimationHelpers.GetExpandedVariableLabels(model, tmpQCutTasks && tmpNone != ChoiceTaskNoneOption.None, false);
-			NumVariables = model.GetCodedParameterCount(tmpVarCoding, false, tmpQCutTasks && tmpNone != ChoiceTaskNoneOption.None);
+			VariableLabels = CBCEstimationHelpers.GetExpandedVariableLabels(model, tmpEstimateNone && tmpNone != ChoiceTaskNoneOption.None, false);
+			NumVariables = model.GetCodedParameterCount(tmpVarCoding, false, tmpEstimateNone && tmpNone != ChoiceTaskNoneOption.None);
 			this.settings = settings;
 		}
 

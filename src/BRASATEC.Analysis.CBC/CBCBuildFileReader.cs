@@ -530,10 +530,10 @@ namespace BRASATEC.Analysis.CBC
 
                 if (uiDataFileVersion >= 327680) // 5.0.0.0
                 {
-                    // Gliders...
-                    Int32 iNumGliders = va.ReadInt32(iOffset);
-                    CheckLength(va, iOffset + 4, iNumGliders, 8);
-                    iOffset += 4 + (iNumGliders * 8);
+                    // Respondent Attributes...
+                    Int32 iNumZs = va.ReadInt32(iOffset);
+                    CheckLength(va, iOffset + 4, iNumZs, 8);
+                    iOffset += 4 + (iNumZs * 8);
                 }
 
                 Int32 iNumTaskSets = va.ReadInt32(iOffset);
@@ -628,10 +628,10 @@ namespace BRASATEC.Analysis.CBC
 
                 if (uiDataFileVersion >= 327680) // 5.0.0.0
                 {
-                    // Gliders...
-                    Int32 iNumGliders = va.ReadInt32(iOffset);
-                    CheckLength(va, iOffset + 4, iNumGliders, 8);
-                    iOffset += 4 + (iNumGliders * 8);
+                    // Respondent Attributes...
+                    Int32 iNumZs = va.ReadInt32(iOffset);
+                    CheckLength(va, iOffset + 4, iNumZs, 8);
+                    iOffset += 4 + (iNumZs * 8);
                 }
 
                 Int32 iNumTaskSets = va.ReadInt32(iOffset);

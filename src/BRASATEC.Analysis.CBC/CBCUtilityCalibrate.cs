@@ -181,10 +181,10 @@ namespace BRASATEC.Analysis.CBC
 
             if (aaiInteractions.Length > 0)
             {
-                for (int att = 0; att < aaiInteractions.Length; att++)
+                for (int iInt = 0; iInt < aaiInteractions.Length; iInt++)
                 {
-                    int iAtt1 = aaiInteractions[att][0];
-                    int iAtt2 = aaiInteractions[att][1];
+                    int iAtt1 = aaiInteractions[iInt][0];
+                    int iAtt2 = aaiInteractions[iInt][1];
                     int iAttLevel1 = aiNumLevels[iAtt1] == 1 ? 0 : aiLevels[iAtt1] - 1;
                     int iAttLevel2 = aiNumLevels[iAtt2] == 1 ? 0 : aiLevels[iAtt2] - 1;
                     dUtilSum += adUtilities[index + iAttLevel1 * aiNumLevels[iAtt2] + iAttLevel2] * (aiNumLevels[iAtt1] == 1 ? aiLevels[iAtt1] : 1) * (aiNumLevels[iAtt2] == 1 ? aiLevels[iAtt2] : 1);

@@ -424,10 +424,10 @@ namespace BRASATEC.Analysis.CBC {
                     }
 
                     for (int i = 0; i < iTaskNumRows; ++i) {
-                        double dTmp2 = adYHat[i];
+                        double dYHat = adYHat[i];
                         for (int j = 0; j < Provider.NumVariables; ++j) {
                             for (int k = 0; k < Provider.NumVariables; ++k) {
-                                aadCovariances[j][k] += respondent.Weight * aadX[i, j] * aadX[i, k] * dTmp2;
+                                aadCovariances[j][k] += respondent.Weight * aadX[i, j] * aadX[i, k] * dYHat;
                             }
                         }
                     }
@@ -502,17 +502,17 @@ namespace BRASATEC.Analysis.CBC {
                     case AttributeCodingMethod.Bridge:
                         continue;
                     case AttributeCodingMethod.Piecewise: {
-                        double dTmp2 = 0;
+                        double dSum = 0;
                         int iCovarianceSave = iCovarianceIndex;
                         for (int k = 0; k < Provider.AttributeModel.GetAttributeLevelCount(attr) - 1; ++k) {
                             adStdErrors[iUtilityIndex] = Math.Sqrt(aadCovariances[iCovarianceIndex][iCovarianceIndex]);
                             for (int k2 = 0; k2 < Provider.AttributeModel.GetAttributeLevelCount(attr) - 1; ++k2) {
-                                dTmp2 += this.aadCovariances[iCovarianceIndex][iCovarianceSave + k2];
+                                dSum += this.aadCovariances[iCovarianceIndex][iCovarianceSave + k2];
                             }
                             ++iUtilityIndex;
                             ++iCovarianceIndex;
                         }
-                        adStdErrors[iUtilityIndex++] = Math.Sqrt(dTmp2);
+                        adStdErrors[iUtilityIndex++] = Math.Sqrt(dSum);
                         continue;
                     }
                     case AttributeCodingMethod.Stacked:

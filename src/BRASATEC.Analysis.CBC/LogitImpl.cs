@@ -52,7 +52,7 @@ namespace BRASATEC.Analysis.CBC {
 
                 Initialize();
                 var adUtilities = constraints.Constrain(new double[Provider.NumVariables]);
-                double rLastRLH = dNullLogLikelihood;
+                double rLastLogLikelihood = dNullLogLikelihood;
                 dBestLogLikelihood = dNullLogLikelihood;
                 double dStepValue = Provider.StepValue;
                 DateTime timStartDate = DateTime.Now;
@@ -86,26 +86,26 @@ namespace BRASATEC.Analysis.CBC {
                         break;
                     }
 
-                    var dChiSquare = Math.Exp(dBestLogLikelihood / dSumTaskWeights);
-                    if (double.IsPositiveInfinity(dChiSquare) || double.IsNegativeInfinity(dChiSquare)) {
-                        dChiSquare = double.MaxValue;
+                    var dFit = Math.Exp(dBestLogLikelihood / dSumTaskWeights);
+                    if (double.IsPositiveInfinity(dFit) || double.IsNegativeInfinity(dFit)) {
+                        dFit = double.MaxValue;
                     }
 
                     progress.AddMessage(string.Format("Iteration {0}  Log-likelihood = {1}", iIteration + 1, dBestLogLikelihood), 1.0 * iIteration / Provider.MaxIterations);
 
                     reportgrid.Write(iIteration + 1, StringAlignment.Far);
                     reportgrid.Write(2 * (dBestLogLikelihood - dNullLogLikelihood), StringAlignment.Far);
-                    reportgrid.Write(dChiSquare, StringAlignment.Far);
+                    reportgrid.Write(dFit, StringAlignment.Far);
                     reportgrid.LineFeed(1);
 
                     // Stop when the RLH no longer improved
-                    if (dBestLogLikelihood - rLastRLH < Provider.ConvergenceLimit) {
+                    if (dBestLogLikelihood - rLastLogLikelihood < Provider.ConvergenceLimit) {
                         break;
                     }
-                    rLastRLH = dBestLogLikelihood;
+                    rLastLogLikelihood = dBestLogLikelihood;
 
                     // Converged
-                    if (dChiSquare > 0.99999) {
+                    if (dFit > 0.99999) {
                         break;
                     }
                     // Ill-conditioned data

@@ -22,7 +22,7 @@ namespace BRASATEC.Analysis.CBC
         bool[] abAttHasInteraction;
         IConstraintInfo Constraints;
         int[] aiViolations;
-        double[][] aadRespondentPartWorthSums;
+        double[][] aadDrawPartWorths;
 
         public static bool Run(IAttributeModel                   model,
                                bool                              bNoneParameter,
@@ -90,23 +90,23 @@ namespace BRASATEC.Analysis.CBC
                 this.aiViolations = new int[iNumConstraints];
 
                 // Running Sums
-                this.aadRespondentPartWorthSums = new double[iNumAttributes+1][];
+                this.aadDrawPartWorths = new double[iNumAttributes+1][];
                 var accumulatedUtilities = new double[iNumAttributes + 1][];
 
                 for (int i = 0; i < iNumAttributes; i++)
                 {
                     if (aaiEffects[i][i] > 0)
                     {
-                        aadRespondentPartWorthSums[i] = new double[aiNumLevels[i]];
+                        aadDrawPartWorths[i] = new double[aiNumLevels[i]];
                         accumulatedUtilities[i] = new double[aiNumLevels[i]];
                     }
                     else if (aaiEffects[i][i] < 0)
                     {
-                        aadRespondentPartWorthSums[i] = new double[1];
+                        aadDrawPartWorths[i] = new double[1];
                         accumulatedUtilities[i] = new double[1];
                     }
                 }
-                aadRespondentPartWorthSums[iNumAttributes] = new double[iTotalInteractionTerms];
+                aadDrawPartWorths[iNumAttributes] = new double[iTotalInteractionTerms];
                 accumulatedUtilities[iNumAttributes] = new double[iTotalInteractionTerms];
 
                 progress.ShowProgress();
@@ -136,12 +136,12 @@ namespace BRASATEC.Analysis.CBC
                         {
                             if (aaiEffects[i][i] > 0)
                                 for (int j = 0; j < aiNumLevels[i]; j++)
-                                    aadRespondentPartWorthSums[i][j] = dUtils[iIdx++];
+                                    aadDrawPartWorths[i][j] = dUtils[iIdx++];
                             else if (aaiEffects[i][i] < 0)
-                                aadRespondentPartWorthSums[i][0] = dUtils[iIdx++];
+                                aadDrawPartWorths[i][0] = dUtils[iIdx++];
                         }
                         for (int i = 0; i < iTotalInteractionTerms; i++)
-                            aadRespondentPartWorthSums[iNumAttributes][i] = dUtils[iIdx++];
+                            aadDrawPartWorths[iNumAttributes][i] = dUtils[iIdx++];
 
                         if (bNoneParameter)
                             dEmptyUtil = dUtils[iIdx++];
@@ -154,12 +154,12 @@ namespace BRASATEC.Analysis.CBC
                         {
                             if (aaiEffects[i][i] > 0)
                                 for (int j = 0; j < aiNumLevels[i]; j++)
-                                    accumulatedUtilities[i][j] += aadRespondentPartWorthSums[i][j];
+                                    accumulatedUtilities[i][j] += aadDrawPartWorths[i][j];
                             else if (aaiEffects[i][i] < 0)
-                                accumulatedUtilities[i][0] += aadRespondentPartWorthSums[i][0];
+                                accumulatedUtilities[i][0] += aadDrawPartWorths[i][0];
                         }
                         for (int i = 0; i < iTotalInteractionTerms; i++)
-                            accumulatedUtilities[iNumAttributes][i] += aadRespondentPartWorthSums[iNumAttributes][i];
+                            accumulatedUtilities[iNumAttributes][i] += aadDrawPartWorths[iNumAttributes][i];
 
                         if (bNoneParameter)
                             dRespNoneSum += dEmptyUtil;
@@ -347,7 +347,7 @@ namespace BRASATEC.Analysis.CBC
 
                             this.Constraints.GetLevelConstraint(i, ref iAtt, ref iLevel, ref iLevel2);
 
-                            if (aaiEffects[iAtt][iAtt] > 0 && aadRespondentPartWorthSums[iAtt][iLevel] < aadRespondentPartWorthSums[iAtt][iLevel2])
+                            if (aaiEffects[iAtt][iAtt] > 0 && aadDrawPartWorths[iAtt][iLevel] < aadDrawPartWorths[iAtt][iLevel2])
                                 aiViolations[i]++;
                             break;
                         }
@@ -358,9 +358,9 @@ namespace BRASATEC.Analysis.CBC
 
                             this.Constraints.GetLinearZeroConstraint(i, ref iAtt, ref lessGreat);
 
-                            if (lessGreat == ConstraintComparator.ConstraintComparator_Greater && aadRespondentPartWorthSums[iAtt][0] < 0)
+                            if (lessGreat == ConstraintComparator.ConstraintComparator_Greater && aadDrawPartWorths[iAtt][0] < 0)
                                 aiViolations[i]++;
-                            else if (lessGreat == ConstraintComparator.ConstraintComparator_Less && aadRespondentPartWorthSums[iAtt][0] > 0)
+                            else if (lessGreat == ConstraintComparator.ConstraintComparator_Less && aadDrawPartWorths[iAtt][0] > 0)
                                 aiViolations[i]++;
                             break;
                         }
@@ -371,9 +371,9 @@ namespace BRASATEC.Analysis.CBC
 
                             this.Constraints.GetTwoLinearsConstraint(i, ref iAtt1, ref lessGreat, ref iAtt2);
 
-                            if (lessGreat == ConstraintComparator.ConstraintComparator_Greater && aadRespondentPartWorthSums[iAtt1][0] < aadRespondentPartWorthSums[iAtt2][0])
+                            if (lessGreat == ConstraintComparator.ConstraintComparator_Greater && aadDrawPartWorths[iAtt1][0] < aadDrawPartWorths[iAtt2][0])
                                 aiViolations[i]++;
-                            else if (lessGreat == ConstraintComparator.ConstraintComparator_Less && aadRespondentPartWorthSums[iAtt1][0] > aadRespondentPartWorthSums[iAtt2][0])
+                            else if (lessGreat == ConstraintComparator.ConstraintComparator_Less && aadDrawPartWorths[iAtt1][0] > aadDrawPartWorths[iAtt2][0])
                                 aiViolations[i]++;
                             break;
                         }
@@ -405,16 +405,16 @@ namespace BRASATEC.Analysis.CBC
                                 if (aaiEffects[nAtt][nAtt] <= 0)
                                     break;
 
-                                if (aadRespondentPartWorthSums[nAtt][nLevel1] < aadRespondentPartWorthSums[nAtt][nLevel2])
+                                if (aadDrawPartWorths[nAtt][nLevel1] < aadDrawPartWorths[nAtt][nLevel2])
                                 {
                                     if (abAttHasInteraction[nAtt] == true)
                                         ConstrainLevelsWithInteraction(nAtt, nLevel1, nLevel2, ref anyEnforced);
                                     else
                                     {
                                         // Constrain bounded parameters by averaging
-                                        var dAvg = (aadRespondentPartWorthSums[nAtt][nLevel1] + aadRespondentPartWorthSums[nAtt][nLevel2]) / 2.0;
-                                        aadRespondentPartWorthSums[nAtt][nLevel1] = dAvg + 0.0001;
-                                        aadRespondentPartWorthSums[nAtt][nLevel2] = dAvg - 0.0001;
+                                        var dAvg = (aadDrawPartWorths[nAtt][nLevel1] + aadDrawPartWorths[nAtt][nLevel2]) / 2.0;
+                                        aadDrawPartWorths[nAtt][nLevel1] = dAvg + 0.0001;
+                                        aadDrawPartWorths[nAtt][nLevel2] = dAvg - 0.0001;
 
                                         anyEnforced = bOneEnforced;
                                     }
@@ -431,23 +431,23 @@ namespace BRASATEC.Analysis.CBC
                                 if (aaiEffects[nAtt][nAtt] >= 0)
                                     break;
 
-                                if (lessGreat == ConstraintComparator.ConstraintComparator_Greater && aadRespondentPartWorthSums[nAtt][0] < 0)
+                                if (lessGreat == ConstraintComparator.ConstraintComparator_Greater && aadDrawPartWorths[nAtt][0] < 0)
                                 {
                                     if (abAttHasInteraction[nAtt] == true)
                                         ConstrainLinearWithInteraction(nAtt, lessGreat, ref anyEnforced);
                                     else
                                     {
-                                        aadRespondentPartWorthSums[nAtt][0] = 0;
+                                        aadDrawPartWorths[nAtt][0] = 0;
                                         anyEnforced = bOneEnforced;
                                     }
                                 }
-                                else if (lessGreat == ConstraintComparator.ConstraintComparator_Less && aadRespondentPartWorthSums[nAtt][0] > 0)
+                                else if (lessGreat == ConstraintComparator.ConstraintComparator_Less && aadDrawPartWorths[nAtt][0] > 0)
                                 {
                                     if (abAttHasInteraction[nAtt] == true)
                                         ConstrainLinearWithInteraction(nAtt, lessGreat, ref anyEnforced);
                                     else
                                     {
-                                        aadRespondentPartWorthSums[nAtt][0] = 0;
+                                        aadDrawPartWorths[nAtt][0] = 0;
                                         anyEnforced = bOneEnforced;
                                     }
                                 }
@@ -467,20 +467,20 @@ namespace BRASATEC.Analysis.CBC
                                 if (nAtt1 == nAtt2)
                                     break;
 
-                                if (lessGreat == ConstraintComparator.ConstraintComparator_Greater && aadRespondentPartWorthSums[nAtt1][0] < aadRespondentPartWorthSums[nAtt2][0])
+                                if (lessGreat == ConstraintComparator.ConstraintComparator_Greater && aadDrawPartWorths[nAtt1][0] < aadDrawPartWorths[nAtt2][0])
                                 {
                                     // Constrain bounded parameters by averaging
-                                    var dAvg = (aadRespondentPartWorthSums[nAtt1][0] + aadRespondentPartWorthSums[nAtt2][0]) / 2.0;
-                                    aadRespondentPartWorthSums[nAtt1][0] = dAvg + 0.0001;
-                                    aadRespondentPartWorthSums[nAtt2][0] = dAvg - 0.0001;
+                                    var dAvg = (aadDrawPartWorths[nAtt1][0] + aadDrawPartWorths[nAtt2][0]) / 2.0;
+                                    aadDrawPartWorths[nAtt1][0] = dAvg + 0.0001;
+                                    aadDrawPartWorths[nAtt2][0] = dAvg - 0.0001;
                                     anyEnforced = bOneEnforced;
                                 }
-                                else if (lessGreat == ConstraintComparator.ConstraintComparator_Less && aadRespondentPartWorthSums[nAtt2][0] < aadRespondentPartWorthSums[nAtt1][0])
+                                else if (lessGreat == ConstraintComparator.ConstraintComparator_Less && aadDrawPartWorths[nAtt2][0] < aadDrawPartWorths[nAtt1][0])
                                 {
                                     // Constrain bounded parameters by averaging
-                                    var dAvg = (aadRespondentPartWorthSums[nAtt1][0] + aadRespondentPartWorthSums[nAtt2][0]) / 2.0;
-                                    aadRespondentPartWorthSums[nAtt1][0] = dAvg - 0.0001;
-                                    aadRespondentPartWorthSums[nAtt2][0] = dAvg + 0.0001;
+                                    var dAvg = (aadDrawPartWorths[nAtt1][0] + aadDrawPartWorths[nAtt2][0]) / 2.0;
+                                    aadDrawPartWorths[nAtt1][0] = dAvg - 0.0001;
+                                    aadDrawPartWorths[nAtt2][0] = dAvg + 0.0001;
                                     anyEnforced = bOneEnforced;
                                 }
                                 break;
@@ -516,8 +516,8 @@ namespace BRASATEC.Analysis.CBC
                             for (int k = 0; k < aiNumLevels[iAtt]; k++)
                             {
                                 utilities[j][k] = GetEffect(att, j, iAtt, k);
-                                utilities[j][k] += aadRespondentPartWorthSums[att][j];
-                                utilities[j][k] += aadRespondentPartWorthSums[iAtt][k];
+                                utilities[j][k] += aadDrawPartWorths[att][j];
+                                utilities[j][k] += aadDrawPartWorths[iAtt][k];
                             }
                         }
 
@@ -553,33 +553,33 @@ namespace BRASATEC.Analysis.CBC
                             var dSum = 0.0;
                             for (int k = 0; k < aiNumLevels[iAtt]; k++)
                                 dSum += utilities[j][k];
-                            aadRespondentPartWorthSums[att][j] = dSum / Convert.ToDouble(aiNumLevels[iAtt]);
+                            aadDrawPartWorths[att][j] = dSum / Convert.ToDouble(aiNumLevels[iAtt]);
                         }
                         for (int k = 0; k < aiNumLevels[iAtt]; k++)
                         {
                             var dSum = 0.0;
                             for (int j = 0; j < aiNumLevels[att]; j++)
                                 dSum += utilities[j][k];
-                            aadRespondentPartWorthSums[iAtt][k] = dSum / Convert.ToDouble(aiNumLevels[att]);
+                            aadDrawPartWorths[iAtt][k] = dSum / Convert.ToDouble(aiNumLevels[att]);
                         }
 
                         for (int j = 0; j < aiNumLevels[att]; j++)
                         {
                             for (int k = 0; k < aiNumLevels[iAtt]; k++)
                             {
-                                var dEffect = utilities[j][k] - aadRespondentPartWorthSums[att][j] - aadRespondentPartWorthSums[iAtt][k];
+                                var dEffect = utilities[j][k] - aadDrawPartWorths[att][j] - aadDrawPartWorths[iAtt][k];
                                 SetEffect(att, j, iAtt, k, dEffect);
                             }
                         }
                     }
                     else
                     {
-                        if (aadRespondentPartWorthSums[att][level1] < aadRespondentPartWorthSums[att][level2])
+                        if (aadDrawPartWorths[att][level1] < aadDrawPartWorths[att][level2])
                         {
                             // Constrain bounded parameters by averaging
-                            var avg = (aadRespondentPartWorthSums[att][level1] + aadRespondentPartWorthSums[att][level2]) / 2.0;
-                            aadRespondentPartWorthSums[att][level1] = avg + 0.0001;
-                            aadRespondentPartWorthSums[att][level2] = avg - 0.0001;
+                            var avg = (aadDrawPartWorths[att][level1] + aadDrawPartWorths[att][level2]) / 2.0;
+                            aadDrawPartWorths[att][level1] = avg + 0.0001;
+                            aadDrawPartWorths[att][level2] = avg - 0.0001;
                             bOneEnforced = bOneEnforced | bOneOrMoreEnforced;
                         }
                     }
@@ -602,7 +602,7 @@ namespace BRASATEC.Analysis.CBC
                         for (int k = 0; k < aiNumLevels[iAtt]; k++)
                         {
                             utilities[k] = GetEffect(att, 0, iAtt, k);
-                            utilities[k] += aadRespondentPartWorthSums[att][0];
+                            utilities[k] += aadDrawPartWorths[att][0];
                         }
 
                         int iTry;
@@ -640,7 +640,7 @@ namespace BRASATEC.Analysis.CBC
                             dMainEffect += utilities[k];
                         dMainEffect /= Convert.ToDouble(aiNumLevels[iAtt]);
 
-                        aadRespondentPartWorthSums[att][0] = dMainEffect;
+                        aadDrawPartWorths[att][0] = dMainEffect;
                         for (int k = 0; k < aiNumLevels[iAtt]; k++)
                         {
                             var dEffect = utilities[k] - dMainEffect;
@@ -649,14 +649,14 @@ namespace BRASATEC.Analysis.CBC
                     }
                     else
                     {
-                        if (comparator == ConstraintComparator.ConstraintComparator_Greater && aadRespondentPartWorthSums[att][0] < 0)
+                        if (comparator == ConstraintComparator.ConstraintComparator_Greater && aadDrawPartWorths[att][0] < 0)
                         {
-                            aadRespondentPartWorthSums[att][0] = 0.0;
+                            aadDrawPartWorths[att][0] = 0.0;
                             bOneEnforced = bOneEnforced | true;
                         }
-                        else if (comparator == ConstraintComparator.ConstraintComparator_Less && aadRespondentPartWorthSums[att][0] > 0)
+                        else if (comparator == ConstraintComparator.ConstraintComparator_Less && aadDrawPartWorths[att][0] > 0)
                         {
-                            aadRespondentPartWorthSums[att][0] = 0.0;
+                            aadDrawPartWorths[att][0] = 0.0;
                             bOneEnforced = bOneEnforced | true;
                         }
                     }
@@ -711,11 +711,11 @@ namespace BRASATEC.Analysis.CBC
             }
 
             if (aaiEffects[iAtt1][iAtt1] < 0)
-                dVal = aadRespondentPartWorthSums[iNumAttributes][iIdx + iLev2];
+                dVal = aadDrawPartWorths[iNumAttributes][iIdx + iLev2];
             else if (aaiEffects[iAtt2][iAtt2] < 0)
-                dVal = aadRespondentPartWorthSums[iNumAttributes][iIdx + iLev1];
+                dVal = aadDrawPartWorths[iNumAttributes][iIdx + iLev1];
             else
-                dVal = aadRespondentPartWorthSums[iNumAttributes][iIdx + iLev1 * aiNumLevels[iAtt2] + iLev2];
+                dVal = aadDrawPartWorths[iNumAttributes][iIdx + iLev1 * aiNumLevels[iAtt2] + iLev2];
 
             return (dVal);
         }
@@ -765,11 +765,11 @@ namespace BRASATEC.Analysis.CBC
             }
 
             if (aaiEffects[iAtt1][iAtt1] < 0)
-                aadRespondentPartWorthSums[iNumAttributes][iIdx + iLev2] = dVal;
+                aadDrawPartWorths[iNumAttributes][iIdx + iLev2] = dVal;
             else if (aaiEffects[iAtt2][iAtt2] < 0)
-                aadRespondentPartWorthSums[iNumAttributes][iIdx + iLev1] = dVal;
+                aadDrawPartWorths[iNumAttributes][iIdx + iLev1] = dVal;
             else
-                aadRespondentPartWorthSums[iNumAttributes][iIdx + iLev1 * aiNumLevels[iAtt2] + iLev2] = dVal;
+                aadDrawPartWorths[iNumAttributes][iIdx + iLev1 * aiNumLevels[iAtt2] + iLev2] = dVal;
         }
     }
 }
