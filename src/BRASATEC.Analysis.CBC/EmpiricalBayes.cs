@@ -510,7 +510,7 @@ namespace BRASATEC.Analysis.CBC
                 }
 
                 // return the log of the two values...
-                return Math.Log((double)dExpLogitSum / (double)dDenominator);  
+                return Math.Log(dExpLogitSum / dDenominator);  
             }
 
             /// <summary>
@@ -600,8 +600,7 @@ namespace BRASATEC.Analysis.CBC
 
                                     if (bInclude == true)
                                     {
-                                        double FullCount = aadCovariances[iCovariance][iCovariance];
-                                        adStdErrors[iIdx] = Math.Sqrt(FullCount);
+                                        adStdErrors[iIdx] = Math.Sqrt(aadCovariances[iCovariance][iCovariance]);
                                         iCovariance++;
                                     }
 
@@ -971,7 +970,7 @@ namespace BRASATEC.Analysis.CBC
                 }
 
                 // return the log of the two values...
-                return Math.Log((double)dExpLogitSum / (double)dDenominator);
+                return Math.Log(dExpLogitSum / dDenominator);
             }
         }
         #endregion

@@ -136,8 +136,7 @@ namespace BRASATEC.Analysis.CBC
 		/// </summary>
 		public void SetDirty()
 		{
-			bool t = true;
-			bIsDirty |= t;
+			bIsDirty = true;
 
 			if (eventDirtyChanged != null)
 			{

@@ -383,8 +383,6 @@ namespace BRASATEC.Analysis.CBC
 
         void Constrain()
         {
-            const bool bOneEnforced = true;
-
             int iConstraints = this.Constraints.ConstraintCount;
 
             int iTry;
@@ -416,7 +414,7 @@ namespace BRASATEC.Analysis.CBC
                                         aadDrawPartWorths[nAtt][nLevel1] = dAvg + 0.0001;
                                         aadDrawPartWorths[nAtt][nLevel2] = dAvg - 0.0001;
 
-                                        anyEnforced = bOneEnforced;
+                                        anyEnforced = true;
                                     }
                                 }
                                 break;
@@ -438,7 +436,7 @@ namespace BRASATEC.Analysis.CBC
                                     else
                                     {
                                         aadDrawPartWorths[nAtt][0] = 0;
-                                        anyEnforced = bOneEnforced;
+                                        anyEnforced = true;
                                     }
                                 }
                                 else if (lessGreat == ConstraintComparator.ConstraintComparator_Less && aadDrawPartWorths[nAtt][0] > 0)
@@ -448,7 +446,7 @@ namespace BRASATEC.Analysis.CBC
                                     else
                                     {
                                         aadDrawPartWorths[nAtt][0] = 0;
-                                        anyEnforced = bOneEnforced;
+                                        anyEnforced = true;
                                     }
                                 }
                                 break;
@@ -473,7 +471,7 @@ namespace BRASATEC.Analysis.CBC
                                     var dAvg = (aadDrawPartWorths[nAtt1][0] + aadDrawPartWorths[nAtt2][0]) / 2.0;
                                     aadDrawPartWorths[nAtt1][0] = dAvg + 0.0001;
                                     aadDrawPartWorths[nAtt2][0] = dAvg - 0.0001;
-                                    anyEnforced = bOneEnforced;
+                                    anyEnforced = true;
                                 }
                                 else if (lessGreat == ConstraintComparator.ConstraintComparator_Less && aadDrawPartWorths[nAtt2][0] < aadDrawPartWorths[nAtt1][0])
                                 {
@@ -481,7 +479,7 @@ namespace BRASATEC.Analysis.CBC
                                     var dAvg = (aadDrawPartWorths[nAtt1][0] + aadDrawPartWorths[nAtt2][0]) / 2.0;
                                     aadDrawPartWorths[nAtt1][0] = dAvg - 0.0001;
                                     aadDrawPartWorths[nAtt2][0] = dAvg + 0.0001;
-                                    anyEnforced = bOneEnforced;
+                                    anyEnforced = true;
                                 }
                                 break;
                             }
@@ -497,8 +495,6 @@ namespace BRASATEC.Analysis.CBC
 
         void ConstrainLevelsWithInteraction(int att, int level1, int level2, ref bool bOneEnforced)
         {
-            const bool bOneOrMoreEnforced = true;
-
             for (int iAtt = 0; iAtt < iNumAttributes; iAtt++)
             {
                 if (iAtt != att && aaiEffects[att][iAtt] != 0)
@@ -535,7 +531,7 @@ namespace BRASATEC.Analysis.CBC
                                     utilities[level1][k] = avg + 0.0001;
                                     utilities[level2][k] = avg - 0.0001;
                                     bFixed = true;
-                                    bOneEnforced = bOneEnforced | bOneOrMoreEnforced;
+                                    bOneEnforced = bOneEnforced | true;
                                 }
                             }
 
@@ -580,7 +576,7 @@ namespace BRASATEC.Analysis.CBC
                             var avg = (aadDrawPartWorths[att][level1] + aadDrawPartWorths[att][level2]) / 2.0;
                             aadDrawPartWorths[att][level1] = avg + 0.0001;
                             aadDrawPartWorths[att][level2] = avg - 0.0001;
-                            bOneEnforced = bOneEnforced | bOneOrMoreEnforced;
+                            bOneEnforced = bOneEnforced | true;
                         }
                     }
                 }
